@@ -126,7 +126,7 @@ namespace MiriVex {
                         }
                     }
                 }
-                result.Status = result.ProblemCount == 0 ? CheckStatus.Passed : CheckStatus.Found;
+                result.Status = result.ProblemCount == 0 ? CheckStatus.Passed : CheckStatus.Failed;
                 result.Message = result.ProblemCount == 0 ? "No problems found." : result.ProblemCount + " problem row(s).";
             } catch (Exception ex) {
                 result.Status = CheckStatus.Error;
@@ -292,7 +292,7 @@ CREATE TABLE dbo.SystemIntegrityLog (
                 command.ExecuteNonQuery();
             }
         }
-        // Files one check result: a passed, found or failed run is recorded as-is; a skipped run or one
+        // Files one check result: a passed, failed or errored run is recorded as-is; a skipped run or one
         // that never ran isn't recorded.
         public void Log(CheckResult result, string runBy)
         {
@@ -309,7 +309,7 @@ CREATE TABLE dbo.SystemIntegrityLog (
                 command.Parameters.Add("@RunAt", SqlDbType.DateTime).Value = result.RunAt;
                 command.Parameters.Add("@RunBy", SqlDbType.NVarChar, 50).Value = string.IsNullOrEmpty(runBy) ? (object)DBNull.Value : runBy;
                 // The enum name is stored as text; CleanTo matches the exact string 'Passed'.
-                command.Parameters.Add("@Status", SqlDbType.NVarChar, 10).Value = result.Status.ToString(); // Passed / Found / Error
+                command.Parameters.Add("@Status", SqlDbType.NVarChar, 10).Value = result.Status.ToString(); // Passed / Failed / Error / Fixed
                 command.Parameters.Add("@Problems", SqlDbType.Int).Value = result.ProblemCount;
                 command.Parameters.Add("@Seconds", SqlDbType.Float).Value = result.Duration.TotalSeconds;
                 string message = result.Message ?? "";
@@ -322,7 +322,7 @@ CREATE TABLE dbo.SystemIntegrityLog (
         }
         /// <summary>
         /// Maps each check code to the latest PeriodTo of its passed, dated runs, that is, the end
-        /// of the most recent range found clean. Runs with Found or Error status are ignored even
+        /// of the most recent range found clean. Runs with Failed or Error status are ignored even
         /// when they are later. Codes match case-insensitively. When the log table doesn't exist,
         /// the batch returns no rowset and the dictionary stays empty.
         /// </summary>
