@@ -19,7 +19,7 @@ namespace MelvinixDataLib
     [Table(Name = "dbo.Journal")]
     public class Journal
     {
-        [Column(Storage = "JournalKey", DbType = "Int NOT NULL IDENTITY", IsPrimaryKey = true, IsDbGenerated = true)]
+        [Column(DbType = "Int NOT NULL IDENTITY", IsPrimaryKey = true, IsDbGenerated = true)]
         public int JournalKey;
         [Column(DbType = "NVarChar(20)")]
         public string Client;

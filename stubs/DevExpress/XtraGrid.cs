@@ -249,6 +249,7 @@ namespace DevExpress.XtraGrid.Views.Grid
                 c.Name = column.FieldName;
                 c.Width = column.Width;
                 c.MinimumWidth = 20;
+                c.FillWeight = Math.Max(column.Width, 1);
                 c.ReadOnly = !column.OptionsColumn.AllowEdit;
                 c.SortMode = DataGridViewColumnSortMode.NotSortable;
                 c.DefaultCellStyle.Format = column.DisplayFormat.FormatString;
