@@ -272,11 +272,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             if (e.RowIndex < 0 || e.ColumnIndex < 0 || e.ColumnIndex >= shown.Length || RowCellStyle == null) return;
             var args = new RowCellStyleEventArgs(e.RowIndex, shown[e.ColumnIndex]);
             RowCellStyle(this, args);
-            if (!args.Appearance.BackColor.IsEmpty)
-            {
-                e.CellStyle.BackColor = args.Appearance.BackColor;
-                e.CellStyle.SelectionBackColor = ControlPaint.Dark(args.Appearance.BackColor, 0.5f);
-            }
+            if (!args.Appearance.BackColor.IsEmpty) e.CellStyle.BackColor = args.Appearance.BackColor;
         }
 
         /// <summary>The row object behind the handle (a DataRowView for a table), or null.</summary>
