@@ -100,6 +100,17 @@ namespace MiriVex.Tests
             return seen;
         }
 
+        /// <summary>The first control of the type under the given one that matches.</summary>
+        public static T Find<T>(Control parent, Func<T, bool> match) where T : Control
+        {
+            foreach (Control c in parent.Controls)
+            {
+                T found = c as T != null && match((T)c) ? (T)c : Find(c, match);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
         private static IEnumerable<string> Texts(Control control)
         {
             foreach (Control c in control.Controls)
