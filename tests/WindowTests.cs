@@ -343,6 +343,31 @@ namespace MiriVex.Tests
         }
 
         [Fact]
+        public void TheChoicesDialogHandsBackEachRecordsChoiceAndTheMoves()
+        {
+            var records = new DataTable();
+            records.Columns.Add("Value");
+            records.Columns.Add("Warehouse");
+            records.Columns.Add("Items", typeof(int));
+            records.Rows.Add(DBNull.Value, "(items in no warehouse)", 1);
+            records.Rows.Add("OLD", "OLD", 2);
+            records.Rows.Add("X", "X", 1);
+            using (var dialog = new frmFixChoices("STK06 Warehouses", "Choose the warehouse:", "Move to", records, new[] { "MAIN", "SHOP" }.ToList()))
+            {
+                dialog.Show();
+                Application.DoEvents();
+                Assert.Equal("", dialog.Summary);
+                DataGridView grid = Ui.Find<DataGridView>(dialog, g => true);
+                Assert.Equal(new[] { "Value", "Warehouse", "Items", "Move to" }, grid.Columns.Cast<DataGridViewColumn>().Select(c => c.HeaderText));
+                Assert.Equal(new object[] { "", "MAIN", "SHOP" }, ((DataGridViewComboBoxColumn)grid.Columns[3]).Items.Cast<object>());
+                grid.Rows[0].Cells["Move to"].Value = "SHOP";
+                grid.Rows[1].Cells["Move to"].Value = "MAIN";
+                Assert.Equal(new[] { (null, "SHOP"), ("OLD", "MAIN"), ("X", "") }, dialog.Choices.Select(c => (c.Key, c.Value)));
+                Assert.Equal("(items in no warehouse) -> SHOP" + Environment.NewLine + "OLD -> MAIN", dialog.Summary);
+            }
+        }
+
+        [Fact]
         public void ExportWritesTheChecksThenAPageForEachCheckWithProblems()
         {
             string path = Path.Combine(Path.GetTempPath(), "integrity-" + Guid.NewGuid().ToString("N") + ".xlsx");
