@@ -35,6 +35,7 @@ namespace SqlServerStandIn
             this.answers = answers;
             this.log = log;
             listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             new Thread(Accept) { IsBackground = true }.Start();
         }
