@@ -60,7 +60,20 @@ namespace MiriVex.Tests
         private static void RunAndWait(Form form, string button)
         {
             Click(form, button);
+            WaitForRun(form);
+        }
+
+        private static void WaitForRun(Form form)
+        {
             Ui.WaitFor(() => Get<LabelControl>(form, "lblStatus").Text.StartsWith("Done") && Get<SimpleButton>(form, "btnRunAll").Enabled);
+        }
+
+        /// <summary>Puts the mouse on the middle of a cell, as before a double-click.</summary>
+        private static void PointAt(DataGridView grid, int column, int row)
+        {
+            Rectangle cell = grid.GetCellDisplayRectangle(column, row, false);
+            Cursor.Position = grid.PointToScreen(new Point(cell.X + cell.Width / 2, cell.Y + cell.Height / 2));
+            Application.DoEvents();
         }
 
         private static void Focus(Form form, string code)
@@ -70,9 +83,20 @@ namespace MiriVex.Tests
             Application.DoEvents();
         }
 
+        private static Button Button(Form dialog, string text)
+        {
+            return Ui.Find<Button>(dialog, b => b.Text.Replace("&", "") == text);
+        }
+
         private static void Press(Form dialog, string text)
         {
-            Ui.Find<Button>(dialog, b => b.Text.Replace("&", "") == text).PerformClick();
+            Button(dialog, text).PerformClick();
+        }
+
+        /// <summary>Says Yes to a question, OK to a message.</summary>
+        private static void Confirm(Form dialog)
+        {
+            Press(dialog, Button(dialog, "Yes") != null ? "Yes" : "OK");
         }
 
         [Fact]
@@ -252,9 +276,7 @@ namespace MiriVex.Tests
                 RunAndWait(form, "btnRunAll");
                 Focus(form, "STK01");
                 DataGridView rows = Ui.Grid(Get<GridControl>(form, "gcRows"));
-                Rectangle cell = rows.GetCellDisplayRectangle(0, 0, false);
-                Cursor.Position = rows.PointToScreen(new Point(cell.X + cell.Width / 2, cell.Y + cell.Height / 2));
-                Application.DoEvents();
+                PointAt(rows, 0, 0);
                 string opened = null;
                 frmSystemIntegrity.OpenRecord = (kind, number) => { opened = kind + " " + number; return true; };
                 try
@@ -270,9 +292,7 @@ namespace MiriVex.Tests
                 finally { frmSystemIntegrity.OpenRecord = null; }
 
                 // The quantity column names no kind of record, so the check's OpenColumn is opened.
-                cell = rows.GetCellDisplayRectangle(1, 0, false);
-                Cursor.Position = rows.PointToScreen(new Point(cell.X + cell.Width / 2, cell.Y + cell.Height / 2));
-                Application.DoEvents();
+                PointAt(rows, 1, 0);
                 Ui.Call(form, "gvRows_DoubleClick", null, EventArgs.Empty);
                 Assert.Equal("D400 copied to the clipboard.", Get<LabelControl>(form, "lblStatus").Text);
                 Assert.Equal("D400", Clipboard.GetText());
@@ -303,10 +323,10 @@ namespace MiriVex.Tests
                         choices.Rows[1].Cells["Move to"].Value = "MAIN";
                         Press(d, "OK");
                     }
-                    else Press(d, d.Controls.OfType<Button>().Any(b => b.Text.Replace("&", "") == "Yes") ? "Yes" : "OK");
+                    else Confirm(d);
                 });
                 Assert.Equal(3, seen.Count);
-                Ui.WaitFor(() => Get<LabelControl>(form, "lblStatus").Text.StartsWith("Done") && Get<SimpleButton>(form, "btnRunAll").Enabled);
+                WaitForRun(form);
 
                 string fix = db.Batches.Single(b => b.Contains("FROM #Choices c"));
                 Assert.Contains("-- @Choices = N'<c t=\"MAIN\"><f>OLD</f></c>'", fix);
@@ -336,7 +356,7 @@ namespace MiriVex.Tests
 
                 rows.Rows[1].Selected = true;
                 rows.Rows[2].Selected = true;
-                seen = Ui.Answer(() => Click(form, "btnFix"), d => Press(d, d.Controls.OfType<Button>().Any(b => b.Text.Replace("&", "") == "Yes") ? "Yes" : "OK"));
+                seen = Ui.Answer(() => Click(form, "btnFix"), Confirm);
                 Assert.Equal(2, seen.Count);
                 Assert.Contains("-- @Keys = N'<k>INV2</k>'", db.Batches.Single(b => b.Contains("INTO #Keys")));
             }

@@ -115,13 +115,14 @@ namespace DevExpress.XtraEditors
             get { return empty ? null : (object)Value; }
             set
             {
-                if (value != null && value != DBNull.Value)
+                bool hasDate = value != null && value != DBNull.Value;
+                if (hasDate)
                 {
                     setting = true;
                     try { Value = Convert.ToDateTime(value); }
                     finally { setting = false; }
                 }
-                ShowDate(value != null && value != DBNull.Value);
+                ShowDate(hasDate);
             }
         }
 

@@ -25,7 +25,7 @@ namespace DevExpress.XtraPrinting
         public GridControl Component { get; set; }
     }
 
-    public enum XlsxExportMode { SingleFile, SingleFilePageByPage }
+    public enum XlsxExportMode { SingleFilePageByPage }
 
     public class XlsxExportOptions
     {
@@ -38,40 +38,30 @@ namespace DevExpress.XtraPrintingLinks
     /// <summary>Joins its Links into one document, each on its own page after CreatePageForEachLink.</summary>
     public class CompositeLink
     {
-        private bool pagePerLink;
-
         public CompositeLink(PrintingSystem ps) { PrintingSystem = ps; }
         public PrintingSystem PrintingSystem { get; }
         public List<PrintableComponentLink> Links { get; } = new List<PrintableComponentLink>();
 
-        public void CreatePageForEachLink() { pagePerLink = true; }
+        /// <summary>Each link is always exported on its own page here.</summary>
+        public void CreatePageForEachLink() { }
 
         /// <summary>
-        /// Writes each link's grid as its view shows it: the caption where shown, the visible
-        /// column captions, then the rows. Page by page, each link gets its own worksheet;
-        /// otherwise they follow one another on one.
+        /// Writes each link's grid on a worksheet of its own, as its view shows it: the caption
+        /// where shown, the visible column captions, then the rows.
         /// </summary>
         public void ExportToXlsx(string path, XlsxExportOptions options)
         {
-            bool sheets = pagePerLink && options.ExportMode == XlsxExportMode.SingleFilePageByPage;
             using (var book = new XLWorkbook())
             {
-                IXLWorksheet sheet = null;
-                int row = 1;
                 foreach (PrintableComponentLink link in Links)
                 {
                     GridView view = link.Component == null ? null : link.Component.MainView;
                     if (view == null) continue;
-                    if (sheet == null || sheets)
-                    {
-                        sheet = book.Worksheets.Add(SheetName(book, view, book.Worksheets.Count + 1));
-                        row = 1;
-                    }
-                    else row++;
-                    row = Write(sheet, row, view);
+                    IXLWorksheet sheet = book.Worksheets.Add(SheetName(book, view, book.Worksheets.Count + 1));
+                    Write(sheet, view);
                     sheet.Columns().AdjustToContents();
                 }
-                if (sheet == null) book.Worksheets.Add("Page 1");
+                if (book.Worksheets.Count == 0) book.Worksheets.Add("Page 1");
                 book.SaveAs(path);
             }
         }
@@ -87,9 +77,9 @@ namespace DevExpress.XtraPrintingLinks
             return unique;
         }
 
-        // Returns the row after the last one written.
-        private static int Write(IXLWorksheet sheet, int row, GridView view)
+        private static void Write(IXLWorksheet sheet, GridView view)
         {
+            int row = 1;
             GridColumn[] columns = view.VisibleColumns;
             if (view.OptionsView.ShowViewCaption)
             {
@@ -103,7 +93,7 @@ namespace DevExpress.XtraPrintingLinks
             }
             row++;
             IList list = view.List;
-            if (list == null) return row;
+            if (list == null) return;
             for (int r = 0; r < list.Count; r++, row++)
                 for (int c = 0; c < columns.Length; c++)
                 {
@@ -118,7 +108,6 @@ namespace DevExpress.XtraPrintingLinks
                     else if (format.StartsWith("N") && format.Length > 1)
                         cell.Style.NumberFormat.Format = "#,##0" + (format == "N0" ? "" : "." + new string('0', int.Parse(format.Substring(1))));
                 }
-            return row;
         }
     }
 }
