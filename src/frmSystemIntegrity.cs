@@ -810,8 +810,8 @@ namespace MiriVex
 
             try
             {
-                var print = new DevExpress.XtraPrinting.PrintingSystem();
-                var composite = new DevExpress.XtraPrintingLinks.CompositeLink(print);
+                using var print = new DevExpress.XtraPrinting.PrintingSystem();
+                using var composite = new DevExpress.XtraPrintingLinks.CompositeLink(print);
                 // The checks grid goes in first, so it becomes the first page of the workbook.
                 composite.Links.Add(new DevExpress.XtraPrinting.PrintableComponentLink(print) { Component = gcChecks });
 

@@ -36,18 +36,19 @@ namespace MiriVex.Tests
         [Fact]
         public void RunAllEndsEachCheckByWhatTheDatabaseAnswers()
         {
-            IntegrityCheck found = Check("STK01"), clean = Check("STK04"), skipped = Check("ALI01"), broken = Check("ACC01");
+            IntegrityCheck found = Check("STK01"), clean = Check("STK05"), skipped = Check("ALI01"), broken = Check("ACC01");
             using (var db = new StandIn(0,
                 "== AS WarehousesOwn", "columns: PartNumber nvarchar | ItemOwn float", "A1 | 3", "B2 | NULL",
                 "== OBJECT_ID('dbo.AccJournalAccounts')", "columns: Ok int", "1",
                 "== OBJECT_ID('dbo.InventoryAlias')", "columns: Ok int", "0",
-                "== WHERE a.JournalID IS NULL OR NOT EXISTS", "error: Invalid column name 'GLAccountName'."))
+                "== WHERE a.JournalID IS NULL OR NOT EXISTS", "error: Invalid column name 'GLAccountName'.",
+                "== FROM dbo.InventoryAliasWarehouse w", "error: Invalid object name 'dbo.InventoryAliasWarehouse'."))
             {
                 IntegrityRunner runner = db.Runner();
                 var seen = new List<string>();
                 List<CheckResult> results = runner.RunAll(new[] { found, clean, skipped, broken }, r => seen.Add(r.Check.Code));
 
-                Assert.Equal(new[] { "STK01", "STK04", "ALI01", "ACC01" }, seen);
+                Assert.Equal(new[] { "STK01", "STK05", "ALI01", "ACC01" }, seen);
                 Assert.Equal(new[] { CheckStatus.Failed, CheckStatus.Passed, CheckStatus.Skipped, CheckStatus.Error }, results.Select(r => r.Status).ToArray());
                 Assert.Equal("2 problem row(s).", results[0].Message);
                 Assert.Equal("B2", results[0].Rows.Rows[1]["PartNumber"]);
@@ -66,6 +67,10 @@ namespace MiriVex.Tests
                 Assert.Contains("-- @Status = N'Passed'\n-- @Problems = 0", inserts[1]);
                 Assert.Contains("-- @Code = N'ACC01'", inserts[2]);
                 Assert.Contains("-- @Status = N'Error'", inserts[2]);
+
+                // The stock checks that read the alias tables are skipped where there are none.
+                Assert.Equal(CheckStatus.Skipped, runner.Run(Check("STK04")).Status);
+                Assert.Equal(CheckStatus.Skipped, runner.Run(Check("STK06")).Status);
             }
         }
 

@@ -25,13 +25,14 @@ namespace MiriVex.Tests
         private static readonly string[] Answers =
         {
             "== MAX(PeriodTo)", "columns: Code nvarchar | PeriodTo datetime", "DEB14 | 2026-12-01", "STK01 | 2026-12-01", "STK03 | 2026-12-20",
-            "== AS WarehousesOwn", "columns: PartNumber nvarchar | ItemOwn float", "D400 | 10",
+            "== AS ItemOwn, ISNULL(w.Own, 0) AS WarehousesOwn", "columns: PartNumber nvarchar | ItemOwn float", "D400 | 10",
             "== 'In no warehouse' AS Problem", "columns: PartNumber nvarchar | WareHouse nvarchar", "A100 | NULL", "B200 | OLD",
             "== '(items in no warehouse)'", "columns: Value nvarchar | Warehouse nvarchar | Items int",
             "NULL | (items in no warehouse) | 1", "OLD | OLD | 2",
             "== LTRIM(RTRIM(WarehouseShortName)) AS Warehouse FROM dbo.WareHouse", "columns: Warehouse nvarchar", "MAIN", "SHOP",
             "== FROM #Choices c", "columns: Changed int", "3",
             "== OBJECT_ID('dbo.AccJournalAccounts')", "columns: Ok int", "1",
+            "== OBJECT_ID('dbo.InventoryAliasWarehouse', 'U')", "columns: Ok int", "1",
             "== WHERE a.JournalID IS NULL OR NOT EXISTS", "error: Invalid column name 'GLAccountName'.",
         };
 
@@ -139,7 +140,7 @@ namespace MiriVex.Tests
             {
                 RunAndWait(form, "btnRunAll");
 
-                CheckRow found = Row(form, "STK01"), clean = Row(form, "STK04"), skipped = Row(form, "ALI01"), error = Row(form, "ACC01");
+                CheckRow found = Row(form, "STK01"), clean = Row(form, "STK04"), skipped = Row(form, "VAR01"), error = Row(form, "ACC01");
                 Assert.Equal(new object[] { "Problems", 1, "1 problem row(s)." }, new object[] { found.Status, found.Problems, found.Message });
                 Assert.Equal(new object[] { "OK", 0, "No problems found." }, new object[] { clean.Status, clean.Problems, clean.Message });
                 Assert.Equal("Skipped", skipped.Status);
@@ -164,7 +165,7 @@ namespace MiriVex.Tests
                 Assert.Equal(Color.FromArgb(251, 235, 235), tint("STK01"));
                 Assert.Equal(Color.FromArgb(229, 244, 228), tint("STK04"));
                 Assert.Equal(Color.FromArgb(249, 238, 218), tint("ACC01"));
-                Assert.True(tint("ALI01").IsEmpty);
+                Assert.True(tint("VAR01").IsEmpty);
             }
         }
 

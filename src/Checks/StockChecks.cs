@@ -18,7 +18,7 @@ namespace MiriVex.Checks
     {
         /// <summary>
         /// Returns one row with 1 when the dbo.InventoryAliasWarehouse user table exists and 0
-        /// otherwise; it is given as RequiresSql to each ALI and ORD02 check.
+        /// otherwise; it is given as RequiresSql to STK04, STK06 and each ALI and ORD02 check.
         /// </summary>
         private const string HasAliases =
             "SELECT CASE WHEN OBJECT_ID('dbo.InventoryAliasWarehouse', 'U') IS NULL THEN 0 ELSE 1 END";
@@ -115,6 +115,7 @@ ORDER BY 3 DESC"
                 Code = "STK04",
                 Area = "Stock",
                 Name = "No negative stock",
+                RequiresSql = HasAliases,
                 Description =
 @"Own or consignment stock below 0 on an item, an item's warehouse, an alias or an alias's warehouse. Stock can't be negative: the fix sets it to 0. Since 2026-12-06 the till and IBTs warn (without stopping) when an item, not only a size, would go below 0, and the till notes it in the audit trail; a consignment sale no longer takes consignment stock below 0 while own stock has the rest.",
                 Sql = @"
@@ -191,6 +192,7 @@ ORDER BY PartNumber"
                 Code = "STK06",
                 Area = "Stock",
                 Name = "Every item is in a real warehouse, once",
+                RequiresSql = HasAliases,
                 Description =
 @"Each item (and each alias) needs a row in a warehouse that exists, and one row per warehouse. A row here is an item in no warehouse (its stock can't be kept), a row for a warehouse that doesn't exist, or two rows for the same warehouse spelt differently (spaces or case; STK02 and ALI06 list exact repeats). A new item could be saved in ""*"" or a blank warehouse, and adding a warehouse missed one spelt with a trailing space or a quote in the item code and added it again (fixed 2026-12-04). Since 2026-12-06 items and aliases are put in a warehouse under its own name (as in the warehouse list), never a blank or ""*"" one, and not again when it is there spelt differently. Fix Selected asks which warehouse to move each one that doesn't exist (and items in no warehouse) to, then merges rows of the same warehouse spelt differently (quantities added together).",
                 Sql = @"
@@ -302,12 +304,12 @@ OUTER APPLY (SELECT TOP 1 TRY_CAST(REPLACE(x.OldValue, ',', '.') AS float) + TRY
                AND LTRIM(RTRIM(x.ObjectName)) = LTRIM(RTRIM(s.Warehouse))
              ORDER BY x.ID DESC) b
 OUTER APPLY (SELECT TOP 1 q.Qty, q.Source FROM (
-                 SELECT TOP 1 0 AS K, TRY_CAST(REPLACE(x.OldValue, ',', '.') AS float) AS Qty,
+                 SELECT * FROM (SELECT TOP 1 0 AS K, TRY_CAST(REPLACE(x.OldValue, ',', '.') AS float) AS Qty,
                         'Next movement ' + CONVERT(varchar(16), x.DateAndTime, 120) AS Source
                  FROM dbo.AuditTrail x
                  WHERE x.ObjectID = s.P AND x.ActionType = 'InvUpdateWHOnHandQty' AND x.DateAndTime > s.ClosedDate
                    AND LTRIM(RTRIM(x.ObjectName)) = LTRIM(RTRIM(s.Warehouse))
-                 ORDER BY x.ID
+                 ORDER BY x.ID) n
                  UNION ALL
                  SELECT 1, SUM(w.OnHandQty), 'Stock now' FROM dbo.InventoryWarehouse w
                  WHERE w.PartNumber = s.P AND LTRIM(RTRIM(w.WareHouse)) = LTRIM(RTRIM(s.Warehouse))) q

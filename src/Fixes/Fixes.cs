@@ -989,6 +989,7 @@ SELECT @@ROWCOUNT;"
                     Sql =
 @"
 DECLARE @Changed int = 0;
+SELECT DISTINCT PartNumber INTO #Had FROM dbo.InventoryVarCost;
 DELETE dbo.InventoryVarCost OUTPUT deleted.PartNumber INTO #TI (PartNumber) WHERE Quantity < 0 OR Quantity IS NULL;
 SET @Changed = @@ROWCOUNT;
 
@@ -1011,8 +1012,8 @@ DELETE dbo.InventoryVarCost WHERE Quantity = 0;
 INSERT INTO dbo.InventoryVarCost (PartNumber, ActualCost, Quantity, DateReceived)
 OUTPUT inserted.PartNumber INTO #TI (PartNumber)
 SELECT i.PartNumber, ISNULL(i.LastReceivedCost, 0), i.OnHandQty - ISNULL(t.Q, 0), GETDATE()
-FROM dbo.Inventory i
-JOIN (SELECT PartNumber, SUM(Quantity) AS Q FROM dbo.InventoryVarCost GROUP BY PartNumber) t ON t.PartNumber = i.PartNumber
+FROM dbo.Inventory i JOIN #Had h ON h.PartNumber = i.PartNumber
+LEFT JOIN (SELECT PartNumber, SUM(Quantity) AS Q FROM dbo.InventoryVarCost GROUP BY PartNumber) t ON t.PartNumber = i.PartNumber
 WHERE ISNULL(i.OnHandQty, 0) - ISNULL(t.Q, 0) > 0.0001;
 SET @Changed = @Changed + @@ROWCOUNT;
 SELECT @Changed;"

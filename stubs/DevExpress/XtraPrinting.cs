@@ -15,7 +15,7 @@ using DevExpress.XtraPrinting;
 
 namespace DevExpress.XtraPrinting
 {
-    public class PrintingSystem { }
+    public class PrintingSystem : System.ComponentModel.Component { }
 
     /// <summary>Prints (here: exports) one GridControl.</summary>
     public class PrintableComponentLink
@@ -36,7 +36,7 @@ namespace DevExpress.XtraPrinting
 namespace DevExpress.XtraPrintingLinks
 {
     /// <summary>Joins its Links into one document, each on its own page after CreatePageForEachLink.</summary>
-    public class CompositeLink
+    public class CompositeLink : System.ComponentModel.Component
     {
         public CompositeLink(PrintingSystem ps) { PrintingSystem = ps; }
         public PrintingSystem PrintingSystem { get; }
