@@ -115,9 +115,9 @@ ORDER BY 3 DESC"
                 Code = "STK04",
                 Area = "Stock",
                 Name = "No negative stock",
-                RequiresSql = HasAliases,
                 Description =
 @"Own or consignment stock below 0 on an item, an item's warehouse, an alias or an alias's warehouse. Stock can't be negative: the fix sets it to 0. Since 2026-12-06 the till and IBTs warn (without stopping) when an item, not only a size, would go below 0, and the till notes it in the audit trail; a consignment sale no longer takes consignment stock below 0 while own stock has the rest.",
+                RequiresSql = HasAliases,
                 Sql = @"
 SELECT 'Item' AS Level, i.PartNumber, '' AS Alias, '' AS WareHouse, ISNULL(i.OnHandQty, 0) AS Own, ISNULL(i.ConsOHQty, 0) AS Cons
 FROM dbo.Inventory i
@@ -192,9 +192,9 @@ ORDER BY PartNumber"
                 Code = "STK06",
                 Area = "Stock",
                 Name = "Every item is in a real warehouse, once",
-                RequiresSql = HasAliases,
                 Description =
 @"Each item (and each alias) needs a row in a warehouse that exists, and one row per warehouse. A row here is an item in no warehouse (its stock can't be kept), a row for a warehouse that doesn't exist, or two rows for the same warehouse spelt differently (spaces or case; STK02 and ALI06 list exact repeats). A new item could be saved in ""*"" or a blank warehouse, and adding a warehouse missed one spelt with a trailing space or a quote in the item code and added it again (fixed 2026-12-04). Since 2026-12-06 items and aliases are put in a warehouse under its own name (as in the warehouse list), never a blank or ""*"" one, and not again when it is there spelt differently. Fix Selected asks which warehouse to move each one that doesn't exist (and items in no warehouse) to, then merges rows of the same warehouse spelt differently (quantities added together).",
+                RequiresSql = HasAliases,
                 Sql = @"
 SELECT UPPER(LTRIM(RTRIM(WarehouseShortName))) AS W INTO #Wh FROM dbo.WareHouse;
 
