@@ -359,6 +359,8 @@ namespace MiriVex.Tests
                 rows.Rows[2].Selected = true;
                 seen = Ui.Answer(() => Click(form, "btnFix"), Confirm);
                 Assert.Equal(2, seen.Count);
+                // DEB01 runs again; it ends before the stand-in stops.
+                WaitForRun(form);
                 Assert.Contains("-- @Keys = N'<k>INV2</k>'", db.Batches.Single(b => b.Contains("INTO #Keys")));
             }
         }
