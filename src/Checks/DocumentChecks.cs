@@ -355,6 +355,7 @@ namespace MiriVex.Checks
                     "WHERE ISNULL(LTRIM(RTRIM(ap.GRVNumber)), '') NOT IN ('', 'POPO', 'NA', '0')\r\n" +
                     "  AND ISNULL(ap.IsImportCost, 0) = 0 AND ABS(ISNULL(ap.SupInvTotal, 0)) > 0.005\r\n" +
                     "  AND ap.SupInvDate >= @From AND ap.SupInvDate < @To\r\n" +
+                    "  AND " + GrvShaped("ap.GRVNumber") + "\r\n" +
                     "  AND NOT EXISTS (SELECT 1 FROM dbo.SupplierJournal j WHERE j.Reference = ap.GRVNumber)\r\n" +
                     "ORDER BY ap.SupInvDate DESC"
             };
