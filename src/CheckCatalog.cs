@@ -5,7 +5,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using MiriVex.Checks;
-using MiriVex.Fixes;
 
 namespace MiriVex {
     public static class CheckCatalog {

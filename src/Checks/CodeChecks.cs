@@ -8,9 +8,6 @@
  * schema catalog, so they adapt to the tables present. MergeSpellingsSql reuses the spelling query
  * to write fixes and relies on #Keys and @Merged being set up by the surrounding batch.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
 
 namespace MiriVex.Checks
 {

@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Data.Linq;
 using System.Data.Linq.Mapping;
 using System.Linq;
 using System.Text;

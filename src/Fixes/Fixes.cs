@@ -7,19 +7,9 @@
  * WithNegativeToZero and PostToMatch splice shared fragments into scripts by string concatenation,
  * and every script ends by selecting one count of changed rows.
  */
-using DevExpress.XtraEditors;
-using DevExpress.XtraGrid.Columns;
-using DevExpress.XtraGrid.Views.Grid;
-using DevExpress.XtraPrinting;
-using MelvinixDataLib;
 using MiriVex.Checks;
-using MiriVex.Fixes;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
-using System.Linq;
-using System.Reflection;
-using System.Windows.Forms;
 
 namespace MiriVex.Fixes
 {

@@ -6,7 +6,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using ClosedXML.Excel;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
