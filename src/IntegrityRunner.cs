@@ -90,11 +90,11 @@ namespace MiriVex {
                             if (!string.IsNullOrWhiteSpace(check.RequiresSql)) {
                                 using (SqlCommand verify = new SqlCommand(check.RequiresSql, connection, transaction)) {
                                     verify.CommandTimeout = CommandTimeout;
-                                    object result1 = verify.ExecuteScalar();
+                                    object answer = verify.ExecuteScalar();
                                     // A null, DBNull or any value other than 1 skips the check; a
                                     // value that can't be converted to int throws, and the check
                                     // ends as Error instead.
-                                    if (result1 == null || result1 == DBNull.Value || Convert.ToInt32(result1) != 1) {
+                                    if (answer == null || answer == DBNull.Value || Convert.ToInt32(answer) != 1) {
                                         result.Status = CheckStatus.Skipped;
                                         result.Message = "This database doesn't have what the check needs (an older version); skipped.";
                                         // Returning here still runs the rollback and the timer's

@@ -371,10 +371,10 @@ namespace MiriVex
 
         private void bgwRun_DoWork(object sender, DoWorkEventArgs e)
         {
-            List<CheckRow> torun = (List<CheckRow>)e.Argument;
+            List<CheckRow> toRun = (List<CheckRow>)e.Argument;
             int done = 0;
 
-            foreach (CheckRow row in torun)
+            foreach (CheckRow row in toRun)
             {
                 // A report with a null result is the "starting" signal the progress handler uses
                 // to show this check as Running.
@@ -397,7 +397,7 @@ namespace MiriVex
 
                 done++;
                 // Integer percent of checks finished; 3 of 8 gives 37.
-                bgwRun.ReportProgress(done * 100 / torun.Count, new object[] { row, result });
+                bgwRun.ReportProgress(done * 100 / toRun.Count, new object[] { row, result });
             }
         }
 
@@ -575,7 +575,7 @@ namespace MiriVex
 
         #endregion
 
-        #region Fixing, off the screen's thread
+        #region Fixing
 
         /// <summary>
         /// Changes the problem rows of the checks that found any and have an
