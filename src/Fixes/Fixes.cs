@@ -38,161 +38,9 @@ namespace MiriVex.Fixes
                 "DEB02", new FixDef
                 {
                     KeyColumn = "InvoiceNumber",
-                    Description = "For the selected invoices: adds journal rows so each invoice's Invoice postings add up to its inclusive total on its customer and to nothing on any other customer. A missing posting is added at the invoice's date; a correction is dated today. Existing journal rows are not changed or deleted. An invoice number that holds two or more sales (the 2 in 1 error, see INV01) is first split: the firearm sale (else the header's) keeps the number and its notes, and each other sale gets its own invoice (the number with A, B, ... added) with its customer, date, lines, serials, journal rows and receipts.",
+                    Description = InvoicePostDescription + SplitDescription,
                     Sql = PlusCount(
-@"SELECT [Key] AS Ref INTO #Cand FROM #Keys;
-SELECT j.Reference AS Ref, j.JournalKey, LTRIM(RTRIM(j.Client)) AS Client, j.JournalDate, j.ByUser, ROUND(j.Amount, 2) AS Amount,
-       ROW_NUMBER() OVER (PARTITION BY j.Reference ORDER BY j.JournalDate, j.JournalKey) AS Seq,
-       ROUND(SUM(j.Amount) OVER (PARTITION BY j.Reference ORDER BY j.JournalDate, j.JournalKey ROWS UNBOUNDED PRECEDING), 2) AS CumTo
-INTO #JS
-FROM dbo.Journal j JOIN #Cand c ON c.Ref = j.Reference
-WHERE j.JournalDesc = 'Invoice' AND j.Amount > 0;
-DELETE #JS WHERE Ref IN (SELECT Ref FROM #JS GROUP BY Ref HAVING COUNT(*) < 2)
-              OR Ref IN (SELECT j.Reference FROM dbo.Journal j JOIN #Cand c ON c.Ref = j.Reference
-                         WHERE j.JournalDesc = 'Invoice' AND j.Amount < 0);
-
-SELECT l.InvoiceNumber AS Ref, l.ILineID, l.PartNumber,
-       ROUND(SUM(ISNULL(l.[Discounted Total], 0)) OVER (PARTITION BY l.InvoiceNumber ORDER BY l.ILineID ROWS UNBOUNDED PRECEDING), 2) AS CumTo
-INTO #LS
-FROM dbo.InvoiceLine l WHERE l.InvoiceNumber IN (SELECT Ref FROM #JS);
-
-SELECT s.*, (SELECT MIN(x.ILineID) FROM #LS x WHERE x.Ref = s.Ref AND ABS(x.CumTo - s.CumTo) <= 0.10 * s.Seq) AS LastLine
-INTO #Sale FROM #JS s;
-
-SELECT s.Ref INTO #Shared
-FROM #Sale s
-GROUP BY s.Ref
-HAVING ABS(MAX(s.CumTo) - ISNULL((SELECT MAX(x.CumTo) FROM #LS x WHERE x.Ref = s.Ref), 0)) <= 0.10 * COUNT(*);
-
-SELECT h.InvoiceNumber AS Ref, MAX(s.Seq) AS HeaderSeq INTO #HS
-FROM dbo.InvoiceHeader h
-JOIN #Sale s ON s.Ref = h.InvoiceNumber AND s.Client = LTRIM(RTRIM(h.CustomerNumber)) AND ABS(s.Amount - h.Inclusive) <= 0.10
-WHERE h.TransactionClosed = 1 AND ISNULL(h.Cancelled, 0) = 0 AND h.InvoiceNumber IN (SELECT Ref FROM #Shared)
-GROUP BY h.InvoiceNumber;
-
-SELECT s.Ref INTO #Ok
-FROM #Sale s JOIN #HS hs ON hs.Ref = s.Ref
-GROUP BY s.Ref
-HAVING COUNT(*) = COUNT(s.LastLine) AND COUNT(DISTINCT s.LastLine) = COUNT(*)
-   AND MAX(s.LastLine) = (SELECT MAX(x.ILineID) FROM #LS x WHERE x.Ref = s.Ref);
-
--- Each sale's lines; a firearm (item in the firearms inventory group, as Melvinix decides) keeps its sale on the original
--- number, whose notes hold its serial and register numbers. Firearms on more than one sale: left (#TwoFA).
-SELECT x.Ref, x.ILineID, x.PartNumber, s.Seq INTO #SL
-FROM #LS x
-CROSS APPLY (SELECT TOP 1 s.Seq FROM #Sale s WHERE s.Ref = x.Ref AND s.LastLine >= x.ILineID ORDER BY s.LastLine, s.Seq) s
-WHERE x.Ref IN (SELECT Ref FROM #Ok);
-DECLARE @FAGroup nvarchar(200) = (SELECT TOP 1 LTRIM(RTRIM(ISNULL(FirearmsInvGroup, ''))) FROM dbo.Parameters);
-SELECT DISTINCT l.Ref, l.Seq INTO #FA
-FROM #SL l JOIN dbo.Inventory i ON i.PartNumber = l.PartNumber
-WHERE ISNULL(@FAGroup, '') <> '' AND LTRIM(RTRIM(i.InventoryGroup)) = @FAGroup;
-SELECT Ref INTO #TwoFA FROM #FA GROUP BY Ref HAVING COUNT(*) > 1;
-DELETE #Ok WHERE Ref IN (SELECT Ref FROM #TwoFA);
-SELECT o.Ref, ISNULL((SELECT MIN(f.Seq) FROM #FA f WHERE f.Ref = o.Ref), hs.HeaderSeq) AS KeepSeq INTO #Keep
-FROM #Ok o JOIN #HS hs ON hs.Ref = o.Ref;
-
--- Every sale but the one that keeps the number (the firearm sale, else the header's) gets a new number
-SELECT s.Ref, s.Seq, s.JournalKey, s.Client, s.JournalDate, s.ByUser, s.Amount,
-       s.Ref + CHAR(64 + ROW_NUMBER() OVER (PARTITION BY s.Ref ORDER BY s.Seq)) AS NewRef
-INTO #New
-FROM #Sale s JOIN #Keep k ON k.Ref = s.Ref
-WHERE s.Seq <> k.KeepSeq;
-DELETE #New WHERE Ref IN (SELECT n.Ref FROM #New n
-                          WHERE EXISTS (SELECT 1 FROM dbo.InvoiceHeader h WHERE h.InvoiceNumber = n.NewRef)
-                             OR EXISTS (SELECT 1 FROM dbo.InvoiceLine l WHERE l.InvoiceNumber = n.NewRef));
-
-SELECT l.ILineID, n.Ref, n.NewRef INTO #Mv
-FROM #New n JOIN #SL l ON l.Ref = n.Ref AND l.Seq = n.Seq;
-
--- The headers to write: one per new invoice, and the original's when it keeps another sale than the one it holds
-SELECT n.Ref, n.Seq, n.NewRef AS Target, n.Client, n.JournalDate, n.ByUser, n.Amount, 0 AS Repoint INTO #Tg FROM #New n;
-INSERT INTO #Tg
-SELECT s.Ref, s.Seq, s.Ref, s.Client, s.JournalDate, s.ByUser, s.Amount, 1
-FROM #Sale s JOIN #Keep k ON k.Ref = s.Ref AND k.KeepSeq = s.Seq JOIN #HS hs ON hs.Ref = s.Ref
-WHERE k.KeepSeq <> hs.HeaderSeq AND s.Ref IN (SELECT Ref FROM #New);
-
-SELECT tg.Target,
-       SUM(ISNULL(l.Total, 0) / (1 + ISNULL(l.TAX, 0) / 100.0)) AS Sub,
-       SUM(ISNULL(l.[Discounted Total], 0) / (1 + ISNULL(l.TAX, 0) / 100.0)) AS Excl,
-       SUM(ISNULL(l.[Discounted Total], 0)) AS Incl
-INTO #T
-FROM #Tg tg JOIN #SL sl ON sl.Ref = tg.Ref AND sl.Seq = tg.Seq JOIN dbo.InvoiceLine l ON l.ILineID = sl.ILineID
-GROUP BY tg.Target;
-
-SELECT tg.Target, SUM(p.AmountDue) AS Paid INTO #Pay
-FROM #Tg tg JOIN dbo.Payment p ON p.InvoiceNumber = tg.Ref AND LTRIM(RTRIM(p.CustomerNumber)) = tg.Client
-                                AND ABS(DATEDIFF(second, p.PaymentDate, tg.JournalDate)) <= 300
-GROUP BY tg.Target;
-
--- Copies of the original header with each sale's own customer, date, user and totals
-SELECT h.*, tg.Target AS NewRef_, tg.Client AS Client_, tg.JournalDate AS Date_, tg.ByUser AS User_, tg.Amount AS Amount_,
-       tg.Repoint AS Repoint_
-INTO #H
-FROM dbo.InvoiceHeader h JOIN #Tg tg ON tg.Ref = h.InvoiceNumber;
-UPDATE x SET InvoiceNumber = x.NewRef_, CustomerNumber = x.Client_,
-       CustomerName = CASE WHEN c.CustomerNumber IS NULL THEN x.CustomerName
-                           ELSE LTRIM(RTRIM(ISNULL(c.Title, '') + ' ' + ISNULL(c.Initial, '') + ' ' + ISNULL(c.CustomerName, ''))) END,
-       AccountNumber = CASE WHEN c.CustomerNumber IS NULL THEN x.AccountNumber ELSE c.AccountNumber END,
-       Address1 = CASE WHEN c.CustomerNumber IS NULL THEN '' ELSE c.Address1 END,
-       Address2 = CASE WHEN c.CustomerNumber IS NULL THEN '' ELSE c.Address2 END,
-       Address3 = CASE WHEN c.CustomerNumber IS NULL THEN '' ELSE c.Address3 END,
-       Address4 = CASE WHEN c.CustomerNumber IS NULL THEN '' ELSE c.Address4 END,
-       AddressCode = CASE WHEN c.CustomerNumber IS NULL THEN '' ELSE c.AddressCode END,
-       VATNumber = CASE WHEN c.CustomerNumber IS NULL THEN '' ELSE c.VatNumber END,
-       InvoiceDate = x.Date_, ClosedDate = x.Date_, DeliveryDate = x.Date_,
-       [User] = CASE WHEN LTRIM(RTRIM(ISNULL(x.User_, ''))) = '' THEN x.[User] ELSE x.User_ END,
-       SubTotal = ROUND(t.Sub, 2), Exclusive = ROUND(t.Excl, 2), Discount = ROUND(t.Sub, 2) - ROUND(t.Excl, 2),
-       VAT = ROUND(t.Incl - t.Excl, 2), Inclusive = x.Amount_, Rounding = ROUND(x.Amount_ - t.Incl, 2),
-       DiscountPerc = CASE WHEN t.Sub > 0 THEN ROUND((t.Sub - t.Excl) / t.Sub * 100, 2) ELSE 0 END,
-       AmountPaid = ISNULL(p.Paid, 0), Balance = x.Amount_ - ISNULL(p.Paid, 0),
-       Paid = CASE WHEN x.Amount_ - ISNULL(p.Paid, 0) <= 0.005 THEN 1 ELSE 0 END,
-       CustPaidInFull = CASE WHEN x.Amount_ - ISNULL(p.Paid, 0) <= 0.005 THEN 1 ELSE 0 END
-FROM #H x
-JOIN #T t ON t.Target = x.NewRef_
-LEFT JOIN #Pay p ON p.Target = x.NewRef_
-LEFT JOIN dbo.Customer c ON c.CustomerNumber = x.Client_;
--- The new invoices get a note instead of the original's (which holds any firearm's serial and register numbers)
-UPDATE #H SET Notes = 'System Integrity: split from ' + LEFT(NewRef_, LEN(NewRef_) - 1) + ' (one invoice number held two sales)',
-       Signature = NULL, CommPaid = 0, CommPaidFull = 0, CommAmount1 = 0, CommAmount2 = 0, CommAmount3 = 0, CommAmount4 = 0,
-       CommAmount5 = 0, CommPayable = 0, CommCredits = 0
-WHERE Repoint_ = 0;
-DECLARE @HCols nvarchar(max) = STUFF((SELECT N',[' + name + N']' FROM sys.columns
-                                      WHERE object_id = OBJECT_ID('dbo.InvoiceHeader') AND is_identity = 0 AND is_computed = 0
-                                      ORDER BY column_id FOR XML PATH('')), 1, 1, N'');
-EXEC (N'INSERT INTO dbo.InvoiceHeader (' + @HCols + N') SELECT ' + @HCols + N' FROM #H WHERE Repoint_ = 0');
--- The original now holds the firearm sale: its customer, date, user and totals (notes, number and the rest stay)
-UPDATE h SET CustomerNumber = x.CustomerNumber, CustomerName = x.CustomerName, AccountNumber = x.AccountNumber,
-       Address1 = x.Address1, Address2 = x.Address2, Address3 = x.Address3, Address4 = x.Address4, AddressCode = x.AddressCode,
-       VATNumber = x.VATNumber, InvoiceDate = x.InvoiceDate, ClosedDate = x.ClosedDate, DeliveryDate = x.DeliveryDate,
-       [User] = x.[User], SubTotal = x.SubTotal, Exclusive = x.Exclusive, Discount = x.Discount, VAT = x.VAT,
-       Inclusive = x.Inclusive, Rounding = x.Rounding, DiscountPerc = x.DiscountPerc, AmountPaid = x.AmountPaid,
-       Balance = x.Balance, Paid = x.Paid, CustPaidInFull = x.CustPaidInFull
-FROM dbo.InvoiceHeader h JOIN #H x ON x.Repoint_ = 1 AND x.InvoiceNumber = h.InvoiceNumber;
-DECLARE @Split int = (SELECT COUNT(*) FROM #H);
-
--- The sale's lines, serials and ammo register rows to the new invoice
-UPDATE s SET InvoiceNumber = m.NewRef
-FROM dbo.InvoiceSerials s
-JOIN #Mv m ON m.Ref = s.InvoiceNumber
-JOIN dbo.InvoiceLine l ON l.ILineID = m.ILineID
-WHERE LEN(LTRIM(RTRIM(ISNULL(l.Serialnumber, '')))) > 3 AND LTRIM(RTRIM(s.SerialNumber)) = LTRIM(RTRIM(l.Serialnumber));
-UPDATE l SET InvoiceNumber = m.NewRef
-FROM dbo.InvoiceLine l JOIN #Mv m ON m.ILineID = l.ILineID;
-IF OBJECT_ID('dbo.AmmoRegister') IS NOT NULL
-    EXEC sp_executesql N'UPDATE a SET TransactionNumber = n.NewRef
-        FROM dbo.AmmoRegister a JOIN #New n ON n.Ref = a.TransactionNumber AND LTRIM(RTRIM(a.CustNo)) = n.Client
-        WHERE a.ItemCode IN (SELECT l.PartNumber FROM #Mv m JOIN dbo.InvoiceLine l ON l.ILineID = m.ILineID WHERE m.NewRef = n.NewRef)';
-
--- Its journal rows and receipts (same customer, within 5 minutes of the sale)
-UPDATE j SET Reference = n.NewRef, RefInv = n.NewRef
-FROM dbo.Journal j JOIN #New n ON n.JournalKey = j.JournalKey;
-UPDATE j SET RefInv = n.NewRef
-FROM dbo.Journal j JOIN #New n ON j.Client = n.Client AND j.RefInv = n.Ref
-WHERE j.JournalDesc <> 'Invoice' AND ABS(DATEDIFF(second, j.JournalDate, n.JournalDate)) <= 300;
-UPDATE p SET InvoiceNumber = n.NewRef
-FROM dbo.Payment p JOIN #New n ON p.InvoiceNumber = n.Ref AND LTRIM(RTRIM(p.CustomerNumber)) = n.Client
-WHERE ABS(DATEDIFF(second, p.PaymentDate, n.JournalDate)) <= 300;
-",
+                        "SELECT [Key] AS Ref INTO #Cand FROM #Keys;" + SplitSharedInvoicesSql,
                         "@Split",
                         InvoiceDocs + PostToMatch("Invoice"))
                 }
@@ -202,160 +50,7 @@ WHERE ABS(DATEDIFF(second, p.PaymentDate, n.JournalDate)) <= 300;
                 {
                     KeyColumn = "InvoiceNumber",
                     Description = "For the selected invoice numbers that the lines split cleanly (FixCanSplit = Yes): the sale with a firearm keeps the original number and its notes (the firearm's serial and register numbers), else the sale the header holds; each other sale gets its own invoice, the number with A, B, ... added. Its header is a copy of the original with the sale's customer, date, user and totals (from its lines); its lines, serials and ammo register rows move to it, and its journal Invoice row, payment rows and receipts point to it. Nothing is added to or taken off any account.",
-                    Sql =
-@"SELECT [Key] AS Ref INTO #Cand FROM #Keys;
-SELECT j.Reference AS Ref, j.JournalKey, LTRIM(RTRIM(j.Client)) AS Client, j.JournalDate, j.ByUser, ROUND(j.Amount, 2) AS Amount,
-       ROW_NUMBER() OVER (PARTITION BY j.Reference ORDER BY j.JournalDate, j.JournalKey) AS Seq,
-       ROUND(SUM(j.Amount) OVER (PARTITION BY j.Reference ORDER BY j.JournalDate, j.JournalKey ROWS UNBOUNDED PRECEDING), 2) AS CumTo
-INTO #JS
-FROM dbo.Journal j JOIN #Cand c ON c.Ref = j.Reference
-WHERE j.JournalDesc = 'Invoice' AND j.Amount > 0;
-DELETE #JS WHERE Ref IN (SELECT Ref FROM #JS GROUP BY Ref HAVING COUNT(*) < 2)
-              OR Ref IN (SELECT j.Reference FROM dbo.Journal j JOIN #Cand c ON c.Ref = j.Reference
-                         WHERE j.JournalDesc = 'Invoice' AND j.Amount < 0);
-
-SELECT l.InvoiceNumber AS Ref, l.ILineID, l.PartNumber,
-       ROUND(SUM(ISNULL(l.[Discounted Total], 0)) OVER (PARTITION BY l.InvoiceNumber ORDER BY l.ILineID ROWS UNBOUNDED PRECEDING), 2) AS CumTo
-INTO #LS
-FROM dbo.InvoiceLine l WHERE l.InvoiceNumber IN (SELECT Ref FROM #JS);
-
-SELECT s.*, (SELECT MIN(x.ILineID) FROM #LS x WHERE x.Ref = s.Ref AND ABS(x.CumTo - s.CumTo) <= 0.10 * s.Seq) AS LastLine
-INTO #Sale FROM #JS s;
-
-SELECT s.Ref INTO #Shared
-FROM #Sale s
-GROUP BY s.Ref
-HAVING ABS(MAX(s.CumTo) - ISNULL((SELECT MAX(x.CumTo) FROM #LS x WHERE x.Ref = s.Ref), 0)) <= 0.10 * COUNT(*);
-
-SELECT h.InvoiceNumber AS Ref, MAX(s.Seq) AS HeaderSeq INTO #HS
-FROM dbo.InvoiceHeader h
-JOIN #Sale s ON s.Ref = h.InvoiceNumber AND s.Client = LTRIM(RTRIM(h.CustomerNumber)) AND ABS(s.Amount - h.Inclusive) <= 0.10
-WHERE h.TransactionClosed = 1 AND ISNULL(h.Cancelled, 0) = 0 AND h.InvoiceNumber IN (SELECT Ref FROM #Shared)
-GROUP BY h.InvoiceNumber;
-
-SELECT s.Ref INTO #Ok
-FROM #Sale s JOIN #HS hs ON hs.Ref = s.Ref
-GROUP BY s.Ref
-HAVING COUNT(*) = COUNT(s.LastLine) AND COUNT(DISTINCT s.LastLine) = COUNT(*)
-   AND MAX(s.LastLine) = (SELECT MAX(x.ILineID) FROM #LS x WHERE x.Ref = s.Ref);
-
--- Each sale's lines; a firearm (item in the firearms inventory group, as Melvinix decides) keeps its sale on the original
--- number, whose notes hold its serial and register numbers. Firearms on more than one sale: left (#TwoFA).
-SELECT x.Ref, x.ILineID, x.PartNumber, s.Seq INTO #SL
-FROM #LS x
-CROSS APPLY (SELECT TOP 1 s.Seq FROM #Sale s WHERE s.Ref = x.Ref AND s.LastLine >= x.ILineID ORDER BY s.LastLine, s.Seq) s
-WHERE x.Ref IN (SELECT Ref FROM #Ok);
-DECLARE @FAGroup nvarchar(200) = (SELECT TOP 1 LTRIM(RTRIM(ISNULL(FirearmsInvGroup, ''))) FROM dbo.Parameters);
-SELECT DISTINCT l.Ref, l.Seq INTO #FA
-FROM #SL l JOIN dbo.Inventory i ON i.PartNumber = l.PartNumber
-WHERE ISNULL(@FAGroup, '') <> '' AND LTRIM(RTRIM(i.InventoryGroup)) = @FAGroup;
-SELECT Ref INTO #TwoFA FROM #FA GROUP BY Ref HAVING COUNT(*) > 1;
-DELETE #Ok WHERE Ref IN (SELECT Ref FROM #TwoFA);
-SELECT o.Ref, ISNULL((SELECT MIN(f.Seq) FROM #FA f WHERE f.Ref = o.Ref), hs.HeaderSeq) AS KeepSeq INTO #Keep
-FROM #Ok o JOIN #HS hs ON hs.Ref = o.Ref;
-
--- Every sale but the one that keeps the number (the firearm sale, else the header's) gets a new number
-SELECT s.Ref, s.Seq, s.JournalKey, s.Client, s.JournalDate, s.ByUser, s.Amount,
-       s.Ref + CHAR(64 + ROW_NUMBER() OVER (PARTITION BY s.Ref ORDER BY s.Seq)) AS NewRef
-INTO #New
-FROM #Sale s JOIN #Keep k ON k.Ref = s.Ref
-WHERE s.Seq <> k.KeepSeq;
-DELETE #New WHERE Ref IN (SELECT n.Ref FROM #New n
-                          WHERE EXISTS (SELECT 1 FROM dbo.InvoiceHeader h WHERE h.InvoiceNumber = n.NewRef)
-                             OR EXISTS (SELECT 1 FROM dbo.InvoiceLine l WHERE l.InvoiceNumber = n.NewRef));
-
-SELECT l.ILineID, n.Ref, n.NewRef INTO #Mv
-FROM #New n JOIN #SL l ON l.Ref = n.Ref AND l.Seq = n.Seq;
-
--- The headers to write: one per new invoice, and the original's when it keeps another sale than the one it holds
-SELECT n.Ref, n.Seq, n.NewRef AS Target, n.Client, n.JournalDate, n.ByUser, n.Amount, 0 AS Repoint INTO #Tg FROM #New n;
-INSERT INTO #Tg
-SELECT s.Ref, s.Seq, s.Ref, s.Client, s.JournalDate, s.ByUser, s.Amount, 1
-FROM #Sale s JOIN #Keep k ON k.Ref = s.Ref AND k.KeepSeq = s.Seq JOIN #HS hs ON hs.Ref = s.Ref
-WHERE k.KeepSeq <> hs.HeaderSeq AND s.Ref IN (SELECT Ref FROM #New);
-
-SELECT tg.Target,
-       SUM(ISNULL(l.Total, 0) / (1 + ISNULL(l.TAX, 0) / 100.0)) AS Sub,
-       SUM(ISNULL(l.[Discounted Total], 0) / (1 + ISNULL(l.TAX, 0) / 100.0)) AS Excl,
-       SUM(ISNULL(l.[Discounted Total], 0)) AS Incl
-INTO #T
-FROM #Tg tg JOIN #SL sl ON sl.Ref = tg.Ref AND sl.Seq = tg.Seq JOIN dbo.InvoiceLine l ON l.ILineID = sl.ILineID
-GROUP BY tg.Target;
-
-SELECT tg.Target, SUM(p.AmountDue) AS Paid INTO #Pay
-FROM #Tg tg JOIN dbo.Payment p ON p.InvoiceNumber = tg.Ref AND LTRIM(RTRIM(p.CustomerNumber)) = tg.Client
-                                AND ABS(DATEDIFF(second, p.PaymentDate, tg.JournalDate)) <= 300
-GROUP BY tg.Target;
-
--- Copies of the original header with each sale's own customer, date, user and totals
-SELECT h.*, tg.Target AS NewRef_, tg.Client AS Client_, tg.JournalDate AS Date_, tg.ByUser AS User_, tg.Amount AS Amount_,
-       tg.Repoint AS Repoint_
-INTO #H
-FROM dbo.InvoiceHeader h JOIN #Tg tg ON tg.Ref = h.InvoiceNumber;
-UPDATE x SET InvoiceNumber = x.NewRef_, CustomerNumber = x.Client_,
-       CustomerName = CASE WHEN c.CustomerNumber IS NULL THEN x.CustomerName
-                           ELSE LTRIM(RTRIM(ISNULL(c.Title, '') + ' ' + ISNULL(c.Initial, '') + ' ' + ISNULL(c.CustomerName, ''))) END,
-       AccountNumber = CASE WHEN c.CustomerNumber IS NULL THEN x.AccountNumber ELSE c.AccountNumber END,
-       Address1 = CASE WHEN c.CustomerNumber IS NULL THEN '' ELSE c.Address1 END,
-       Address2 = CASE WHEN c.CustomerNumber IS NULL THEN '' ELSE c.Address2 END,
-       Address3 = CASE WHEN c.CustomerNumber IS NULL THEN '' ELSE c.Address3 END,
-       Address4 = CASE WHEN c.CustomerNumber IS NULL THEN '' ELSE c.Address4 END,
-       AddressCode = CASE WHEN c.CustomerNumber IS NULL THEN '' ELSE c.AddressCode END,
-       VATNumber = CASE WHEN c.CustomerNumber IS NULL THEN '' ELSE c.VatNumber END,
-       InvoiceDate = x.Date_, ClosedDate = x.Date_, DeliveryDate = x.Date_,
-       [User] = CASE WHEN LTRIM(RTRIM(ISNULL(x.User_, ''))) = '' THEN x.[User] ELSE x.User_ END,
-       SubTotal = ROUND(t.Sub, 2), Exclusive = ROUND(t.Excl, 2), Discount = ROUND(t.Sub, 2) - ROUND(t.Excl, 2),
-       VAT = ROUND(t.Incl - t.Excl, 2), Inclusive = x.Amount_, Rounding = ROUND(x.Amount_ - t.Incl, 2),
-       DiscountPerc = CASE WHEN t.Sub > 0 THEN ROUND((t.Sub - t.Excl) / t.Sub * 100, 2) ELSE 0 END,
-       AmountPaid = ISNULL(p.Paid, 0), Balance = x.Amount_ - ISNULL(p.Paid, 0),
-       Paid = CASE WHEN x.Amount_ - ISNULL(p.Paid, 0) <= 0.005 THEN 1 ELSE 0 END,
-       CustPaidInFull = CASE WHEN x.Amount_ - ISNULL(p.Paid, 0) <= 0.005 THEN 1 ELSE 0 END
-FROM #H x
-JOIN #T t ON t.Target = x.NewRef_
-LEFT JOIN #Pay p ON p.Target = x.NewRef_
-LEFT JOIN dbo.Customer c ON c.CustomerNumber = x.Client_;
--- The new invoices get a note instead of the original's (which holds any firearm's serial and register numbers)
-UPDATE #H SET Notes = 'System Integrity: split from ' + LEFT(NewRef_, LEN(NewRef_) - 1) + ' (one invoice number held two sales)',
-       Signature = NULL, CommPaid = 0, CommPaidFull = 0, CommAmount1 = 0, CommAmount2 = 0, CommAmount3 = 0, CommAmount4 = 0,
-       CommAmount5 = 0, CommPayable = 0, CommCredits = 0
-WHERE Repoint_ = 0;
-DECLARE @HCols nvarchar(max) = STUFF((SELECT N',[' + name + N']' FROM sys.columns
-                                      WHERE object_id = OBJECT_ID('dbo.InvoiceHeader') AND is_identity = 0 AND is_computed = 0
-                                      ORDER BY column_id FOR XML PATH('')), 1, 1, N'');
-EXEC (N'INSERT INTO dbo.InvoiceHeader (' + @HCols + N') SELECT ' + @HCols + N' FROM #H WHERE Repoint_ = 0');
--- The original now holds the firearm sale: its customer, date, user and totals (notes, number and the rest stay)
-UPDATE h SET CustomerNumber = x.CustomerNumber, CustomerName = x.CustomerName, AccountNumber = x.AccountNumber,
-       Address1 = x.Address1, Address2 = x.Address2, Address3 = x.Address3, Address4 = x.Address4, AddressCode = x.AddressCode,
-       VATNumber = x.VATNumber, InvoiceDate = x.InvoiceDate, ClosedDate = x.ClosedDate, DeliveryDate = x.DeliveryDate,
-       [User] = x.[User], SubTotal = x.SubTotal, Exclusive = x.Exclusive, Discount = x.Discount, VAT = x.VAT,
-       Inclusive = x.Inclusive, Rounding = x.Rounding, DiscountPerc = x.DiscountPerc, AmountPaid = x.AmountPaid,
-       Balance = x.Balance, Paid = x.Paid, CustPaidInFull = x.CustPaidInFull
-FROM dbo.InvoiceHeader h JOIN #H x ON x.Repoint_ = 1 AND x.InvoiceNumber = h.InvoiceNumber;
-DECLARE @Split int = (SELECT COUNT(*) FROM #H);
-
--- The sale's lines, serials and ammo register rows to the new invoice
-UPDATE s SET InvoiceNumber = m.NewRef
-FROM dbo.InvoiceSerials s
-JOIN #Mv m ON m.Ref = s.InvoiceNumber
-JOIN dbo.InvoiceLine l ON l.ILineID = m.ILineID
-WHERE LEN(LTRIM(RTRIM(ISNULL(l.Serialnumber, '')))) > 3 AND LTRIM(RTRIM(s.SerialNumber)) = LTRIM(RTRIM(l.Serialnumber));
-UPDATE l SET InvoiceNumber = m.NewRef
-FROM dbo.InvoiceLine l JOIN #Mv m ON m.ILineID = l.ILineID;
-IF OBJECT_ID('dbo.AmmoRegister') IS NOT NULL
-    EXEC sp_executesql N'UPDATE a SET TransactionNumber = n.NewRef
-        FROM dbo.AmmoRegister a JOIN #New n ON n.Ref = a.TransactionNumber AND LTRIM(RTRIM(a.CustNo)) = n.Client
-        WHERE a.ItemCode IN (SELECT l.PartNumber FROM #Mv m JOIN dbo.InvoiceLine l ON l.ILineID = m.ILineID WHERE m.NewRef = n.NewRef)';
-
--- Its journal rows and receipts (same customer, within 5 minutes of the sale)
-UPDATE j SET Reference = n.NewRef, RefInv = n.NewRef
-FROM dbo.Journal j JOIN #New n ON n.JournalKey = j.JournalKey;
-UPDATE j SET RefInv = n.NewRef
-FROM dbo.Journal j JOIN #New n ON j.Client = n.Client AND j.RefInv = n.Ref
-WHERE j.JournalDesc <> 'Invoice' AND ABS(DATEDIFF(second, j.JournalDate, n.JournalDate)) <= 300;
-UPDATE p SET InvoiceNumber = n.NewRef
-FROM dbo.Payment p JOIN #New n ON p.InvoiceNumber = n.Ref AND LTRIM(RTRIM(p.CustomerNumber)) = n.Client
-WHERE ABS(DATEDIFF(second, p.PaymentDate, n.JournalDate)) <= 300;
-SELECT @Split;"
+                    Sql = "SELECT [Key] AS Ref INTO #Cand FROM #Keys;" + SplitSharedInvoicesSql + "SELECT @Split;"
                 }
             },
             {
@@ -436,33 +131,7 @@ SELECT @@ROWCOUNT;"
                 {
                     KeyColumn = "InvoiceNumber",
                     Description = "For the selected invoices whose verdict is 'Sale stands': clears the cancelled flag, so the sale counts again in reports. Nothing is posted; CancelledBy is kept as a trace. Rows to check by hand are left alone even when selected.",
-                    Sql =
-@"
-SELECT h.InvoiceNumber, h.ClosedDate, h.PaymentType, LTRIM(RTRIM(h.CustomerNumber)) AS CustomerNumber, h.CustomerName,
-       h.Inclusive, h.CancelledBy
-INTO #CC0
-FROM dbo.InvoiceHeader h
-WHERE h.TransactionClosed = 1 AND ISNULL(h.Cancelled, 0) = 1;
-
-SELECT c.*,
-       ISNULL((SELECT SUM(ISNULL(j.Amount, 0)) FROM dbo.Journal j WHERE j.JournalDesc = 'Invoice' AND j.Reference = c.InvoiceNumber
-               AND LTRIM(RTRIM(j.Client)) = c.CustomerNumber), 0) AS OnCustomer,
-       ISNULL((SELECT SUM(ISNULL(j.Amount, 0)) FROM dbo.Journal j WHERE j.JournalDesc = 'Invoice' AND j.Reference = c.InvoiceNumber
-               AND LTRIM(RTRIM(j.Client)) <> c.CustomerNumber), 0) AS OnOthers,
-       -ISNULL((SELECT SUM(ISNULL(j.Amount, 0)) FROM dbo.Journal j WHERE j.JournalDesc = 'Payment' AND j.RefInv = c.InvoiceNumber), 0) AS Received,
-       (SELECT COUNT(*) FROM dbo.CreditNoteHeader n WHERE n.InvoiceNumber = c.InvoiceNumber) AS CreditNotes
-INTO #CC1
-FROM #CC0 c;
-
-SELECT c.InvoiceNumber, c.ClosedDate, c.PaymentType, c.CustomerNumber, c.CustomerName, c.Inclusive, c.CancelledBy,
-       c.OnCustomer AS InJournal, c.Received, c.CreditNotes,
-       CASE WHEN ABS(c.OnCustomer - c.Inclusive) > 0.05 THEN 'Check by hand: the journal does not hold the invoice total'
-            WHEN ABS(c.OnOthers) > 0.05 THEN 'Check by hand: the invoice is also posted on another customer'
-            WHEN c.CreditNotes > 0 THEN 'Check by hand: a credit note was made on it'
-            WHEN c.PaymentType <> 'Account' AND ABS(c.Received - c.Inclusive) > 0.05 THEN 'Check by hand: its receipts do not add up to the total'
-            ELSE 'Sale stands: clear the cancelled flag' END AS Verdict
-INTO #CC
-FROM #CC1 c;
+                    Sql = DebtorChecks.ClosedCancelledSql + @"
 UPDATE h SET Cancelled = 0
 FROM dbo.InvoiceHeader h
 JOIN #CC c ON c.InvoiceNumber = h.InvoiceNumber
@@ -1184,42 +853,7 @@ SELECT @Cancelled;"
                 "NUM02", new FixDef
                 {
                     Description = "Empties the number pool slots that hold a number a saved document already has, free or taken. Melvinix refills an empty slot from the counter the next time it takes a number of that type. Run it when nobody is saving documents.",
-                    Sql =
-@"
-DECLARE @Docs TABLE (NumberType nvarchar(20), Tbl sysname, Col sysname, DateCol sysname NULL);
-INSERT @Docs VALUES
-    ('INVOICE', 'InvoiceHeader', 'InvoiceNumber', 'InvoiceDate'),
-    ('CREDIT', 'CreditNoteHeader', 'CreditNoteNumber', 'CreditNoteDate'),
-    ('CREDITEXCH', 'CreditExchangeHeader', 'CreditExchangeNumber', 'CreditExchangeDate'),
-    ('GRV', 'GRVHeader', 'GRVNumber', 'DeliveryDate'),
-    ('PORDER', 'OrderHeader', 'OrderNumber', NULL),
-    ('DEBIT', 'SupplierDebitNoteHeader', 'DebitNoteNumber', NULL),
-    ('QUOTE', 'QuoteHeader', 'QuoteNumber', NULL),
-    ('JOBCARD', 'JobCard', 'JobNumber', NULL),
-    ('CCV', 'CCVHeader', 'CCVNumber', NULL),
-    ('CASHDISB', 'CashDisb', 'DisbursementNo', NULL),
-    ('IWT', 'IWTHeader', 'IWTNumber', NULL),
-    ('IWT', 'TransfersIBTHeader', 'IBTNumber', NULL),
-    ('CUST', 'Customer', 'CustomerNumber', NULL),
-    ('SUPP', 'Supplier', 'SupplierNumber', NULL),
-    ('SERVDOCK', 'ServiceDocket', 'ServiceDocketNumber', NULL),
-    ('LEGALARM', 'LegalyArmed', 'LegalyArmedNumber', NULL),
-    ('BORDER', 'InventoryBackOrder', 'BONumber', NULL),
-    ('TRANSREQ', 'TransferRequestHeader', 'TRNumber', NULL);
--- Only the tables and columns this database has
-DELETE @Docs WHERE COL_LENGTH('dbo.' + Tbl, Col) IS NULL;
-UPDATE @Docs SET DateCol = NULL WHERE DateCol IS NOT NULL AND COL_LENGTH('dbo.' + Tbl, DateCol) IS NULL;
-SELECT RTRIM(p.NUMBERTYPE) AS NumberType, v.Slot,
-       LTRIM(RTRIM(REPLACE(v.Value, ',INUSE', ''))) AS Number,
-       CASE WHEN v.Value LIKE '%INUSE%' THEN 1 ELSE 0 END AS Taken
-INTO #Pool
-FROM dbo.NumberPool p
-CROSS APPLY (VALUES (1, p.Num1), (2, p.Num2), (3, p.Num3), (4, p.Num4), (5, p.Num5), (6, p.Num6), (7, p.Num7), (8, p.Num8),
-                    (9, p.Num9), (10, p.Num10), (11, p.Num11), (12, p.Num12), (13, p.Num13), (14, p.Num14), (15, p.Num15),
-                    (16, p.Num16), (17, p.Num17), (18, p.Num18), (19, p.Num19), (20, p.Num20), (21, p.Num21), (22, p.Num22),
-                    (23, p.Num23), (24, p.Num24), (25, p.Num25), (26, p.Num26), (27, p.Num27), (28, p.Num28), (29, p.Num29),
-                    (30, p.Num30)) v (Slot, Value)
-WHERE LTRIM(RTRIM(ISNULL(v.Value, ''))) NOT IN ('', '0');
+                    Sql = CodeChecks.NumberedDocumentsSql + CodeChecks.PoolSlotsSql + @"
 CREATE TABLE #Used (NumberType nvarchar(20), Slot int, Number nvarchar(100));
 DECLARE @sql nvarchar(max) = N'';
 SELECT @sql = @sql + N'INSERT #Used SELECT p.NumberType, p.Slot, p.Number FROM #Pool p WHERE p.NumberType = ''' +
@@ -1873,7 +1507,7 @@ WHERE h.TransactionClosed = 1 AND ISNULL(h.Cancelled, 0) = 0
   AND NOT EXISTS (SELECT 1 FROM dbo.InvoiceHeader h2 WHERE h2.InvoiceNumber = h.InvoiceNumber AND h2.InvID <> h.InvID);";
 
         /// <summary>
-        /// Shown for DEB01; DEB02's description starts with the same sentences. Because only rows
+        /// Shown for DEB01, and ahead of SplitDescription for DEB02. Because only rows
         /// are added, an invoice posted at 520 against a total of 500 gets a −20 correction dated
         /// today instead of an edit to the 520 row. The corrections carry the same JournalDesc that
         /// PostToMatch nets, so running the fix again on the same invoices adds nothing more.
@@ -1885,57 +1519,7 @@ WHERE h.TransactionClosed = 1 AND ISNULL(h.Cancelled, 0) = 0
             " An invoice number that holds two or more sales (the 2 in 1 error, see INV01) is first split: the firearm sale (else the header's) keeps the number and its notes, and each other sale gets its own invoice (the number with A, B, ... added) with its customer, date, lines, serials, journal rows and receipts.";
 
         // Splits the #Cand invoice numbers that hold more than one sale; @Split counts the headers written
-        private const string SplitSharedInvoicesSql = @"
-SELECT j.Reference AS Ref, j.JournalKey, LTRIM(RTRIM(j.Client)) AS Client, j.JournalDate, j.ByUser, ROUND(j.Amount, 2) AS Amount,
-       ROW_NUMBER() OVER (PARTITION BY j.Reference ORDER BY j.JournalDate, j.JournalKey) AS Seq,
-       ROUND(SUM(j.Amount) OVER (PARTITION BY j.Reference ORDER BY j.JournalDate, j.JournalKey ROWS UNBOUNDED PRECEDING), 2) AS CumTo
-INTO #JS
-FROM dbo.Journal j JOIN #Cand c ON c.Ref = j.Reference
-WHERE j.JournalDesc = 'Invoice' AND j.Amount > 0;
-DELETE #JS WHERE Ref IN (SELECT Ref FROM #JS GROUP BY Ref HAVING COUNT(*) < 2)
-              OR Ref IN (SELECT j.Reference FROM dbo.Journal j JOIN #Cand c ON c.Ref = j.Reference
-                         WHERE j.JournalDesc = 'Invoice' AND j.Amount < 0);
-
-SELECT l.InvoiceNumber AS Ref, l.ILineID, l.PartNumber,
-       ROUND(SUM(ISNULL(l.[Discounted Total], 0)) OVER (PARTITION BY l.InvoiceNumber ORDER BY l.ILineID ROWS UNBOUNDED PRECEDING), 2) AS CumTo
-INTO #LS
-FROM dbo.InvoiceLine l WHERE l.InvoiceNumber IN (SELECT Ref FROM #JS);
-
-SELECT s.*, (SELECT MIN(x.ILineID) FROM #LS x WHERE x.Ref = s.Ref AND ABS(x.CumTo - s.CumTo) <= 0.10 * s.Seq) AS LastLine
-INTO #Sale FROM #JS s;
-
-SELECT s.Ref INTO #Shared
-FROM #Sale s
-GROUP BY s.Ref
-HAVING ABS(MAX(s.CumTo) - ISNULL((SELECT MAX(x.CumTo) FROM #LS x WHERE x.Ref = s.Ref), 0)) <= 0.10 * COUNT(*);
-
-SELECT h.InvoiceNumber AS Ref, MAX(s.Seq) AS HeaderSeq INTO #HS
-FROM dbo.InvoiceHeader h
-JOIN #Sale s ON s.Ref = h.InvoiceNumber AND s.Client = LTRIM(RTRIM(h.CustomerNumber)) AND ABS(s.Amount - h.Inclusive) <= 0.10
-WHERE h.TransactionClosed = 1 AND ISNULL(h.Cancelled, 0) = 0 AND h.InvoiceNumber IN (SELECT Ref FROM #Shared)
-GROUP BY h.InvoiceNumber;
-
-SELECT s.Ref INTO #Ok
-FROM #Sale s JOIN #HS hs ON hs.Ref = s.Ref
-GROUP BY s.Ref
-HAVING COUNT(*) = COUNT(s.LastLine) AND COUNT(DISTINCT s.LastLine) = COUNT(*)
-   AND MAX(s.LastLine) = (SELECT MAX(x.ILineID) FROM #LS x WHERE x.Ref = s.Ref);
-
--- Each sale's lines; a firearm (item in the firearms inventory group, as Melvinix decides) keeps its sale on the original
--- number, whose notes hold its serial and register numbers. Firearms on more than one sale: left (#TwoFA).
-SELECT x.Ref, x.ILineID, x.PartNumber, s.Seq INTO #SL
-FROM #LS x
-CROSS APPLY (SELECT TOP 1 s.Seq FROM #Sale s WHERE s.Ref = x.Ref AND s.LastLine >= x.ILineID ORDER BY s.LastLine, s.Seq) s
-WHERE x.Ref IN (SELECT Ref FROM #Ok);
-DECLARE @FAGroup nvarchar(200) = (SELECT TOP 1 LTRIM(RTRIM(ISNULL(FirearmsInvGroup, ''))) FROM dbo.Parameters);
-SELECT DISTINCT l.Ref, l.Seq INTO #FA
-FROM #SL l JOIN dbo.Inventory i ON i.PartNumber = l.PartNumber
-WHERE ISNULL(@FAGroup, '') <> '' AND LTRIM(RTRIM(i.InventoryGroup)) = @FAGroup;
-SELECT Ref INTO #TwoFA FROM #FA GROUP BY Ref HAVING COUNT(*) > 1;
-DELETE #Ok WHERE Ref IN (SELECT Ref FROM #TwoFA);
-SELECT o.Ref, ISNULL((SELECT MIN(f.Seq) FROM #FA f WHERE f.Ref = o.Ref), hs.HeaderSeq) AS KeepSeq INTO #Keep
-FROM #Ok o JOIN #HS hs ON hs.Ref = o.Ref;
-
+        private const string SplitSharedInvoicesSql = DebtorChecks.SharedInvoiceSalesSql + @"
 -- Every sale but the one that keeps the number (the firearm sale, else the header's) gets a new number
 SELECT s.Ref, s.Seq, s.JournalKey, s.Client, s.JournalDate, s.ByUser, s.Amount,
        s.Ref + CHAR(64 + ROW_NUMBER() OVER (PARTITION BY s.Ref ORDER BY s.Seq)) AS NewRef
