@@ -332,12 +332,12 @@ SELECT [Receipt Number] AS ReceiptNumber, MIN(PaymentDate) AS PaymentDate, MIN(C
 INTO #P
 FROM dbo.Payment
 WHERE PaymentDate >= @From AND PaymentDate < @To AND [Receipt Number] LIKE 'R[0-9]%'
-  AND [Payment Type] IN ('Cash', 'Acc Payment', 'Deposit', 'GiftCard Sale')
+  AND [Payment Type] IN (" + ReceiptTypes + @")
 GROUP BY [Receipt Number];
 CREATE CLUSTERED INDEX IX_P ON #P (ReceiptNumber);
 SELECT pm.[Receipt Number] AS ReceiptNumber, SUM(pm.AmountDue) AS Refunded INTO #F
 FROM dbo.Payment pm JOIN #P p ON p.ReceiptNumber = pm.[Receipt Number]
-WHERE pm.[Payment Type] IN ('REFUND', 'REFUND MYBONUS')
+WHERE pm.[Payment Type] IN (" + RefundTypes + @")
 GROUP BY pm.[Receipt Number];
 CREATE CLUSTERED INDEX IX_F ON #F (ReceiptNumber);
 SELECT j.Reference, SUM(j.Amount) AS JournalAmount INTO #J
@@ -509,13 +509,13 @@ SELECT [Receipt Number] AS ReceiptNumber, MAX(PaymentDate) AS LastRefund, MIN(Cu
        COUNT(*) AS Refunds, -SUM(AmountDue) AS Refunded
 INTO #F
 FROM dbo.Payment
-WHERE [Payment Type] IN ('REFUND', 'REFUND MYBONUS') AND [Receipt Number] LIKE 'R[0-9]%'
+WHERE [Payment Type] IN (" + RefundTypes + @") AND [Receipt Number] LIKE 'R[0-9]%'
 GROUP BY [Receipt Number]
 HAVING MAX(PaymentDate) >= @From AND MAX(PaymentDate) < @To;
 CREATE CLUSTERED INDEX IX_F ON #F (ReceiptNumber);
 SELECT pm.[Receipt Number] AS ReceiptNumber, SUM(pm.AmountDue) AS Received INTO #P
 FROM dbo.Payment pm JOIN #F f ON f.ReceiptNumber = pm.[Receipt Number]
-WHERE pm.[Payment Type] NOT IN ('REFUND', 'REFUND MYBONUS')
+WHERE pm.[Payment Type] NOT IN (" + RefundTypes + @")
 GROUP BY pm.[Receipt Number];
 
 SELECT f.ReceiptNumber, f.LastRefund, f.CustomerNumber, ISNULL(p.Received, 0) AS Received, f.Refunds, f.Refunded

@@ -49,19 +49,11 @@ WHERE m.LinkType IS NOT NULL
                     + "to the right account by hand.",
                 Sql = @"
 SELECT m.Id, CASE m.Direction WHEN N'In' THEN N'Received' ELSE N'Sent' END AS Direction, m.MailDate, m.UserName,
-       m.FromAddress AS [From], m.ToAddress AS [To], m.Subject, m.LinkType, m.AccountNumber, m.MatchMethod
-FROM dbo.MailMessage m
-WHERE m.LinkType IS NOT NULL
-  AND NOT EXISTS (SELECT 1 FROM dbo.Customer c WHERE m.LinkType = N'C' AND c.CustomerNumber = m.AccountNumber)
-  AND NOT EXISTS (SELECT 1 FROM dbo.Supplier s WHERE m.LinkType = N'S' AND s.SupplierNumber = m.AccountNumber)
+       m.FromAddress AS [From], m.ToAddress AS [To], m.Subject, m.LinkType, m.AccountNumber, m.MatchMethod" + MissingAccount + @"
 ORDER BY m.MailDate DESC;",
                 RequiresSql = HasMail,
                 FixSql = @"
-UPDATE m SET LinkType = NULL, AccountNumber = NULL, MatchMethod = NULL, LinkedBy = NULL
-FROM dbo.MailMessage m
-WHERE m.LinkType IS NOT NULL
-  AND NOT EXISTS (SELECT 1 FROM dbo.Customer c WHERE m.LinkType = N'C' AND c.CustomerNumber = m.AccountNumber)
-  AND NOT EXISTS (SELECT 1 FROM dbo.Supplier s WHERE m.LinkType = N'S' AND s.SupplierNumber = m.AccountNumber);
+UPDATE m SET LinkType = NULL, AccountNumber = NULL, MatchMethod = NULL, LinkedBy = NULL" + MissingAccount + @";
 SELECT @@ROWCOUNT;",
                 FixDescription =
                     "Removes the link of these mails, so they show in the Unlinked folder of the Mail Inbox to be linked again by hand."

@@ -217,7 +217,7 @@ SELECT @@ROWCOUNT;"
             {
                 "STK02", new FixDef
                 {
-                    Description = "Where an item has several rows for exactly the same warehouse: keeps the first (lowest ID), deletes the others without adding their quantities to anything, then recalculates those items' own and consignment totals from the warehouse rows left. Stock below 0 (items, aliases and their warehouses) is first set to 0, recorded as a stock adjustment (INTEGRITY).",
+                    Description = "Where an item has several rows for exactly the same warehouse: keeps the first (lowest ID), deletes the others without adding their quantities to anything, then recalculates those items' own and consignment totals from the warehouse rows left." + NegativeNote,
                     Sql = WithNegativeToZero(
 @"
 SELECT ID, PartNumber INTO #Dup
@@ -239,7 +239,7 @@ SELECT @Changed;")
             {
                 "ALI06", new FixDef
                 {
-                    Description = "Where an alias has several rows for exactly the same warehouse: keeps the first (lowest ID), deletes the others without adding their quantities to anything, then recalculates those aliases' own and consignment totals from the warehouse rows left. Stock below 0 (items, aliases and their warehouses) is first set to 0, recorded as a stock adjustment (INTEGRITY).",
+                    Description = "Where an alias has several rows for exactly the same warehouse: keeps the first (lowest ID), deletes the others without adding their quantities to anything, then recalculates those aliases' own and consignment totals from the warehouse rows left." + NegativeNote,
                     Sql = WithNegativeToZero(
 @"
 SELECT ID, Alias INTO #Dup
@@ -608,17 +608,17 @@ SELECT @Changed;"
                     Description = "For each listed invoice item: adds up what its credit notes and invoiced credit exchanges actually credited and, when that is no more than was sold, spreads it over the item's invoice lines in order (each up to what it sold). Items where the credit documents themselves credit more than was sold, or that have no credit documents, are left for you to look at.",
                     Sql =
 @"
-SELECT l.InvoiceNumber, l.PartNumber, CASE WHEN LTRIM(RTRIM(ISNULL(l.AliasItemcode, ''))) IN ('', 'NA') THEN '' ELSE LTRIM(RTRIM(l.AliasItemcode)) END AS A, SUM(l.Quantity) AS Sold INTO #F
+SELECT l.InvoiceNumber, l.PartNumber, " + AliasKeySql + @" AS A, SUM(l.Quantity) AS Sold INTO #F
 FROM dbo.InvoiceLine l WHERE l.Quantity > 0
-GROUP BY l.InvoiceNumber, l.PartNumber, CASE WHEN LTRIM(RTRIM(ISNULL(l.AliasItemcode, ''))) IN ('', 'NA') THEN '' ELSE LTRIM(RTRIM(l.AliasItemcode)) END
+GROUP BY l.InvoiceNumber, l.PartNumber, " + AliasKeySql + @"
 HAVING SUM(ISNULL(l.CreditQty, 0)) > SUM(l.Quantity) + 0.0001;
 
 SELECT x.InvoiceNumber, x.PartNumber, x.A, SUM(x.Q) AS Credited INTO #Cr
-FROM (SELECT h.InvoiceNumber, cl.PartNumber, CASE WHEN LTRIM(RTRIM(ISNULL(cl.AliasItemcode, ''))) IN ('', 'NA') THEN '' ELSE LTRIM(RTRIM(cl.AliasItemcode)) END AS A, cl.Quantity AS Q
+FROM (SELECT h.InvoiceNumber, cl.PartNumber, " + AliasKeyClSql + @" AS A, cl.Quantity AS Q
       FROM dbo.CreditNoteLine cl JOIN dbo.CreditNoteHeader h ON h.CreditNoteNumber = cl.CreditNoteNumber
       WHERE h.InvoiceNumber IN (SELECT InvoiceNumber FROM #F)
       UNION ALL
-      SELECT h.InvoiceNumber, cl.PartNumber, CASE WHEN LTRIM(RTRIM(ISNULL(cl.AliasItemcode, ''))) IN ('', 'NA') THEN '' ELSE LTRIM(RTRIM(cl.AliasItemcode)) END, cl.Quantity
+      SELECT h.InvoiceNumber, cl.PartNumber, " + AliasKeyClSql + @", cl.Quantity
       FROM dbo.CreditExchangeCreditLine cl JOIN dbo.CreditExchangeHeader h ON h.CreditExchangeNumber = cl.CreditExchangeNumber
       WHERE h.Invoiced = 1 AND h.InvoiceNumber IN (SELECT InvoiceNumber FROM #F)) x
 GROUP BY x.InvoiceNumber, x.PartNumber, x.A;
@@ -631,7 +631,7 @@ INTO #L
 FROM #F f
 JOIN #Cr c ON c.InvoiceNumber = f.InvoiceNumber AND c.PartNumber = f.PartNumber AND c.A = f.A
 JOIN dbo.InvoiceLine l ON l.InvoiceNumber = f.InvoiceNumber AND l.PartNumber = f.PartNumber AND l.Quantity > 0
-     AND CASE WHEN LTRIM(RTRIM(ISNULL(l.AliasItemcode, ''))) IN ('', 'NA') THEN '' ELSE LTRIM(RTRIM(l.AliasItemcode)) END = f.A
+     AND " + AliasKeySql + @" = f.A
 WHERE c.Credited > 0.0001 AND c.Credited <= f.Sold + 0.0001;
 
 UPDATE l SET CreditQty = CASE WHEN x.Credited - x.Before <= 0 THEN 0
@@ -681,7 +681,7 @@ SELECT @Changed;"
             {
                 "STK01", new FixDef
                 {
-                    Description = "Sets each listed item's own and consignment stock to the total of its warehouses. Stock moves per warehouse, so the warehouses are taken as right. Stock below 0 (items, aliases and their warehouses) is first set to 0, recorded as a stock adjustment (INTEGRITY).",
+                    Description = "Sets each listed item's own and consignment stock to the total of its warehouses. Stock moves per warehouse, so the warehouses are taken as right." + NegativeNote,
                     Sql = WithNegativeToZero(
 @"
 UPDATE i SET OnHandQty = ISNULL(w.Own, 0), ConsOHQty = ISNULL(w.Cons, 0)
@@ -697,7 +697,7 @@ SELECT @@ROWCOUNT;")
             {
                 "ALI03", new FixDef
                 {
-                    Description = "Sets each listed alias's own and consignment stock to the total of its warehouse rows. Alias stock moves per warehouse, so the warehouse rows are taken as right. Run ALI04 first so no warehouse row is missing. Stock below 0 (items, aliases and their warehouses) is first set to 0, recorded as a stock adjustment (INTEGRITY).",
+                    Description = "Sets each listed alias's own and consignment stock to the total of its warehouse rows. Alias stock moves per warehouse, so the warehouse rows are taken as right. Run ALI04 first so no warehouse row is missing." + NegativeNote,
                     Sql = WithNegativeToZero(
 @"
 UPDATE a SET OnHandQty = ISNULL(w.Own, 0), ConsOnHandQty = ISNULL(w.Cons, 0)
@@ -730,15 +730,7 @@ SELECT @@ROWCOUNT;"
                 "ORD01", new FixDef
                 {
                     Description = "Sets each listed item's on-order quantity to what its open purchase orders still have to receive (not cancelled, not closed).",
-                    Sql =
-@"
-SELECT ol.PartNumber,
-       LTRIM(RTRIM(ISNULL(NULLIF(LTRIM(RTRIM(ol.Warehouse)), ''), oh.WarehouseShortName))) AS WareHouse,
-       CASE WHEN ol.IsAlias = 1 THEN LTRIM(RTRIM(ol.AliasItemcode)) END AS Alias,
-       ol.Quantity - ISNULL(ol.GRVQty, 0) AS Q
-INTO #Open
-FROM dbo.OrderLine ol JOIN dbo.OrderHeader oh ON oh.OrderNumber = ol.OrderNumber
-WHERE oh.Cancelled = 0 AND oh.Closed = 0 AND ol.Quantity > ISNULL(ol.GRVQty, 0);
+                    Sql = OpenOrderLines + @"
 UPDATE i SET OnOrderQty = ISNULL(o.Q, 0)
 OUTPUT inserted.PartNumber INTO #TI (PartNumber)
 FROM dbo.Inventory i
@@ -751,15 +743,7 @@ SELECT @@ROWCOUNT;"
                 "ORD02", new FixDef
                 {
                     Description = "Sets each listed alias's on-order quantity to what its open purchase order lines still have to receive.",
-                    Sql =
-@"
-SELECT ol.PartNumber,
-       LTRIM(RTRIM(ISNULL(NULLIF(LTRIM(RTRIM(ol.Warehouse)), ''), oh.WarehouseShortName))) AS WareHouse,
-       CASE WHEN ol.IsAlias = 1 THEN LTRIM(RTRIM(ol.AliasItemcode)) END AS Alias,
-       ol.Quantity - ISNULL(ol.GRVQty, 0) AS Q
-INTO #Open
-FROM dbo.OrderLine ol JOIN dbo.OrderHeader oh ON oh.OrderNumber = ol.OrderNumber
-WHERE oh.Cancelled = 0 AND oh.Closed = 0 AND ol.Quantity > ISNULL(ol.GRVQty, 0);
+                    Sql = OpenOrderLines + @"
 UPDATE a SET OnOrderQty = ISNULL(o.Q, 0)
 OUTPUT inserted.Alias INTO #TA (Alias)
 FROM dbo.InventoryAlias a
@@ -772,15 +756,7 @@ SELECT @@ROWCOUNT;"
                 "ORD03", new FixDef
                 {
                     Description = "Sets the on-order quantity of each item's warehouses from its open purchase order lines (the line's warehouse, else the order's), and the item's from the same lines. Lines for a warehouse the item has no row for stay on the item only.",
-                    Sql =
-@"
-SELECT ol.PartNumber,
-       LTRIM(RTRIM(ISNULL(NULLIF(LTRIM(RTRIM(ol.Warehouse)), ''), oh.WarehouseShortName))) AS WareHouse,
-       CASE WHEN ol.IsAlias = 1 THEN LTRIM(RTRIM(ol.AliasItemcode)) END AS Alias,
-       ol.Quantity - ISNULL(ol.GRVQty, 0) AS Q
-INTO #Open
-FROM dbo.OrderLine ol JOIN dbo.OrderHeader oh ON oh.OrderNumber = ol.OrderNumber
-WHERE oh.Cancelled = 0 AND oh.Closed = 0 AND ol.Quantity > ISNULL(ol.GRVQty, 0);
+                    Sql = OpenOrderLines + @"
 DECLARE @Changed int = 0;
 UPDATE w SET OnOrderQty = ISNULL(o.Q, 0)
 OUTPUT inserted.PartNumber INTO #TI (PartNumber)
@@ -817,14 +793,7 @@ DECLARE @Cancelled int = @@ROWCOUNT;
 SELECT DISTINCT ol.PartNumber INTO #Parts FROM dbo.OrderLine ol JOIN #Cancelled c ON c.OrderNumber = ol.OrderNumber;
 SELECT DISTINCT LTRIM(RTRIM(ol.AliasItemcode)) AS Alias INTO #Aliases
 FROM dbo.OrderLine ol JOIN #Cancelled c ON c.OrderNumber = ol.OrderNumber WHERE ol.IsAlias = 1;
-
-SELECT ol.PartNumber,
-       LTRIM(RTRIM(ISNULL(NULLIF(LTRIM(RTRIM(ol.Warehouse)), ''), oh.WarehouseShortName))) AS WareHouse,
-       CASE WHEN ol.IsAlias = 1 THEN LTRIM(RTRIM(ol.AliasItemcode)) END AS Alias,
-       ol.Quantity - ISNULL(ol.GRVQty, 0) AS Q
-INTO #Open
-FROM dbo.OrderLine ol JOIN dbo.OrderHeader oh ON oh.OrderNumber = ol.OrderNumber
-WHERE oh.Cancelled = 0 AND oh.Closed = 0 AND ol.Quantity > ISNULL(ol.GRVQty, 0);
+" + OpenOrderLines + @"
 UPDATE w SET OnOrderQty = ISNULL(o.Q, 0)
 OUTPUT inserted.PartNumber INTO #TI (PartNumber)
 FROM dbo.InventoryWarehouse w
@@ -1625,8 +1594,8 @@ WHERE ABS(DATEDIFF(second, p.PaymentDate, n.JournalDate)) <= 300;
 
         /// <summary>
         /// Appended to ItemFromAliasesDescription for ALI01 and ALI02, whose script is wrapped by
-        /// WithNegativeToZero. The STK01, STK02, ALI03 and ALI06 descriptions write the same
-        /// sentence out in full. The leading space separates it from the sentence before.
+        /// WithNegativeToZero, and to the STK01, STK02, ALI03 and ALI06 descriptions. The leading
+        /// space separates it from the sentence before.
         /// </summary>
         private const string NegativeNote =
             " Stock below 0 (items, aliases and their warehouses) is first set to 0, recorded as a stock adjustment (INTEGRITY).";
@@ -1719,8 +1688,8 @@ SELECT @Changed;";
         /// <summary>
         /// Normalises an invoice line's alias: blank, spaces-only, NULL and 'NA' all read as '',
         /// and any other code is trimmed, so ' NA ' gives '' and ' X1 ' gives 'X1'. It names the
-        /// line table l, so it fits only a query that aliases InvoiceLine as l. CRN01 writes the
-        /// same expression inline to group quantities per item and alias, then spreads the credited
+        /// line table l, so it fits only a query that aliases InvoiceLine as l. CRN01 uses it to
+        /// group quantities per item and alias, then spreads the credited
         /// quantity over the lines in ILineID order. For example, 5 credited over lines selling 3
         /// and 4 gives CreditQty 3 and 2.
         /// </summary>
