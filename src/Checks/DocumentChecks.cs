@@ -77,7 +77,32 @@ namespace MiriVex.Checks
         /// dispatched on it, put into #SER with the invoice and the date it closed.
         /// </summary>
         internal const string SoldSerialsSql =
-            "\r\nSELECT s.ISID, s.PartNumber, s.SerialNumber, LTRIM(RTRIM(ISNULL(s.Objecttype, ''))) AS Status, s.Objectnumber,\r\n       ISNULL(s.Dispatched, 0) AS Dispatched, s.ObjectReceived\r\nINTO #S\r\nFROM dbo.InventorySerialNumber s\r\nWHERE ISNULL(s.FARegID, 0) <= 0;\r\n\r\nSELECT x.PartNumber, x.SerialNumber, x.InvoiceNumber, x.ClosedDate\r\nINTO #Sold\r\nFROM (SELECT i.PartNumber, i.SerialNumber, i.InvoiceNumber, h.ClosedDate,\r\n             ROW_NUMBER() OVER (PARTITION BY i.PartNumber, i.SerialNumber ORDER BY h.ClosedDate DESC) AS rn\r\n      FROM dbo.InvoiceSerials i\r\n      JOIN dbo.InvoiceHeader h ON h.InvoiceNumber = i.InvoiceNumber\r\n      WHERE h.TransactionClosed = 1 AND ISNULL(h.Cancelled, 0) = 0 AND ISNULL(i.FARegID, 0) <= 0) x\r\nWHERE x.rn = 1;\r\n\r\nSELECT s.ISID, s.PartNumber, s.SerialNumber, s.Status, s.Objectnumber, s.Dispatched,\r\n       d.InvoiceNumber AS SoldOn, d.ClosedDate AS SoldDate\r\nINTO #SER\r\nFROM #S s\r\nJOIN #Sold d ON d.PartNumber = s.PartNumber AND d.SerialNumber = s.SerialNumber\r\nWHERE NOT (s.Status = 'DISPATCHED' AND s.Dispatched = 1 AND s.Objectnumber = d.InvoiceNumber)\r\n  -- Back in stock since: credited, received again, or on a new open invoice\r\n  AND NOT EXISTS (SELECT 1 FROM dbo.CreditNoteSerials c JOIN dbo.CreditNoteHeader ch ON ch.CreditNoteNumber = c.CreditNoteNumber\r\n                  WHERE c.PartNumber = s.PartNumber AND c.SerialNumber = s.SerialNumber AND ch.CreditNoteDate > d.ClosedDate)\r\n  AND ISNULL(s.ObjectReceived, '19000101') <= d.ClosedDate\r\n  AND s.Status <> 'OPENINVOICE';";
+            "\r\nSELECT s.ISID, s.PartNumber, s.SerialNumber, LTRIM(RTRIM(ISNULL(s.Objecttype, ''))) AS Status, s.Objectnumber,\r\n" +
+            "       ISNULL(s.Dispatched, 0) AS Dispatched, s.ObjectReceived\r\n" +
+            "INTO #S\r\n" +
+            "FROM dbo.InventorySerialNumber s\r\n" +
+            "WHERE ISNULL(s.FARegID, 0) <= 0;\r\n" +
+            "\r\n" +
+            "SELECT x.PartNumber, x.SerialNumber, x.InvoiceNumber, x.ClosedDate\r\n" +
+            "INTO #Sold\r\n" +
+            "FROM (SELECT i.PartNumber, i.SerialNumber, i.InvoiceNumber, h.ClosedDate,\r\n" +
+            "             ROW_NUMBER() OVER (PARTITION BY i.PartNumber, i.SerialNumber ORDER BY h.ClosedDate DESC) AS rn\r\n" +
+            "      FROM dbo.InvoiceSerials i\r\n" +
+            "      JOIN dbo.InvoiceHeader h ON h.InvoiceNumber = i.InvoiceNumber\r\n" +
+            "      WHERE h.TransactionClosed = 1 AND ISNULL(h.Cancelled, 0) = 0 AND ISNULL(i.FARegID, 0) <= 0) x\r\n" +
+            "WHERE x.rn = 1;\r\n" +
+            "\r\n" +
+            "SELECT s.ISID, s.PartNumber, s.SerialNumber, s.Status, s.Objectnumber, s.Dispatched,\r\n" +
+            "       d.InvoiceNumber AS SoldOn, d.ClosedDate AS SoldDate\r\n" +
+            "INTO #SER\r\n" +
+            "FROM #S s\r\n" +
+            "JOIN #Sold d ON d.PartNumber = s.PartNumber AND d.SerialNumber = s.SerialNumber\r\n" +
+            "WHERE NOT (s.Status = 'DISPATCHED' AND s.Dispatched = 1 AND s.Objectnumber = d.InvoiceNumber)\r\n" +
+            "  -- Back in stock since: credited, received again, or on a new open invoice\r\n" +
+            "  AND NOT EXISTS (SELECT 1 FROM dbo.CreditNoteSerials c JOIN dbo.CreditNoteHeader ch ON ch.CreditNoteNumber = c.CreditNoteNumber\r\n" +
+            "                  WHERE c.PartNumber = s.PartNumber AND c.SerialNumber = s.SerialNumber AND ch.CreditNoteDate > d.ClosedDate)\r\n" +
+            "  AND ISNULL(s.ObjectReceived, '19000101') <= d.ClosedDate\r\n" +
+            "  AND s.Status <> 'OPENINVOICE';";
 
         /// <summary>
         /// All checks, in order. The queries that take a period report from @From to just
