@@ -307,7 +307,7 @@ CREATE TABLE dbo.SystemIntegrityLog (
                 command.Parameters.Add("@From", SqlDbType.DateTime).Value = (object)result.From ?? DBNull.Value;
                 command.Parameters.Add("@To", SqlDbType.DateTime).Value = (object)result.To ?? DBNull.Value;
                 command.Parameters.Add("@RunAt", SqlDbType.DateTime).Value = result.RunAt;
-                command.Parameters.Add("@RunBy", SqlDbType.NVarChar, 50).Value = string.IsNullOrEmpty(runBy) ? (object)DBNull.Value : runBy;
+                command.Parameters.Add("@RunBy", SqlDbType.NVarChar, 50).Value = string.IsNullOrEmpty(runBy) ? DBNull.Value : runBy;
                 // The enum name is stored as text; CleanTo matches the exact string 'Passed'.
                 command.Parameters.Add("@Status", SqlDbType.NVarChar, 10).Value = result.Status.ToString(); // Passed / Failed / Error / Fixed
                 command.Parameters.Add("@Problems", SqlDbType.Int).Value = result.ProblemCount;

@@ -267,7 +267,7 @@ namespace MiriVex
                 // clean up to the 9th; undated checks never get a value, because they always cover
                 // everything.
                 row.CleanTo = row.Check.Dated && cleanTo.TryGetValue(row.Code, out date)
-                    ? (DateTime?)date.AddDays(-1)
+                    ? date.AddDays(-1)
                     : null;
             }
 
@@ -421,7 +421,7 @@ namespace MiriVex
                 // Only Passed and Failed carry a meaningful count; Skipped and Error leave the
                 // column blank.
                 row.Problems = result.Status == CheckStatus.Passed || result.Status == CheckStatus.Failed
-                    ? (int?)result.ProblemCount
+                    ? result.ProblemCount
                     : null;
                 row.Seconds = result.Duration.TotalSeconds;
                 row.Message = result.Message;

@@ -112,7 +112,7 @@ namespace DevExpress.XtraEditors
 
         public object EditValue
         {
-            get { return empty ? null : (object)Value; }
+            get { return empty ? null : Value; }
             set
             {
                 bool hasDate = value != null && value != DBNull.Value;

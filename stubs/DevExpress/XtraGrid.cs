@@ -242,7 +242,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             foreach (GridColumn column in shown)
             {
                 var combo = column.ColumnEdit as RepositoryItemComboBox;
-                DataGridViewColumn c = combo != null ? new DataGridViewComboBoxColumn() : (DataGridViewColumn)new DataGridViewTextBoxColumn();
+                DataGridViewColumn c = combo != null ? new DataGridViewComboBoxColumn() : new DataGridViewTextBoxColumn();
                 if (combo != null) ((DataGridViewComboBoxColumn)c).Items.AddRange(combo.Items.ToArray());
                 c.DataPropertyName = column.FieldName;
                 c.HeaderText = column.Caption ?? column.FieldName;
